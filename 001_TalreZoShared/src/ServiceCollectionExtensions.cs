@@ -7,6 +7,8 @@
  * keys that are still blank.
  */
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -109,12 +111,17 @@ public static class ServiceCollectionExtensions
         await using var scope = sp.CreateAsyncScope();
         var db = scope.ServiceProvider.GetRequiredService<TalreZoDbContext>();
         // When migrations are pending they are applied. Otherwise EnsureCreated builds the schema
-        // from the model, but only if the database does not exist yet.
+        // from the model; a database that exists but holds no tables yet (created by the
+        // installer) gets the model's tables too.
         var pending = (await db.Database.GetPendingMigrationsAsync(ct)).ToList();
         if (pending.Count > 0)
             await db.Database.MigrateAsync(ct);
-        else
-            await db.Database.EnsureCreatedAsync(ct);
+        else if (!await db.Database.EnsureCreatedAsync(ct))
+        {
+            var creator = db.GetService<IRelationalDatabaseCreator>();
+            if (!await creator.HasTablesAsync(ct))
+                await creator.CreateTablesAsync(ct);
+        }
 
         // This runs on every startup whichever branch ran above, so these two tables exist even
         // when the model or migrations lack them.

@@ -44,7 +44,7 @@ static async Task<int> MainAsync(string[] args)
         root.AddCommand(new Command("paranoid", "Mode control: off|powerdown|watchful|paranoid|lockdown"));
         root.AddCommand(new Command("traffic", "Live traffic monitor in the terminal (SSH-friendly). Ctrl+C to quit."));
         root.AddCommand(new Command("hostscan", "Host antivirus scan (queues jobs for the daemon)"));
-        root.AddCommand(BuildPortCommandTree());
+        root.AddCommand(BuildPortHelpTree());
         return await root.InvokeAsync(args);
     }
 
@@ -154,7 +154,7 @@ static Command BuildReportCommand(ServiceProvider sp)
         // ReportAsync records Environment.UserName as the actor, then the live firewall is rebuilt
         // from the database. This differs from the add command only in calling ReportAsync instead
         // of AddLocalAsync.
-        var entry = await entries.ReportAsync(ip, comment, Environment.UserName);
+        var entry = await entries.ReportAsync(ip, comment, Environment.UserName, forwardCentral: true);
         await apply.ApplyFromDatabaseAsync();
         AnsiConsole.MarkupLine($"[green]Reported[/] {entry.IpAddress}");
     }, spec);
@@ -568,7 +568,7 @@ static Command BuildHostScanCommand(ServiceProvider sp)
 
 // Builds the port subtree for the help path. The null handlers tell BuildPortAllowDenyCommand and
 // BuildPortRemoveCommand to attach nothing, and list gets no handler.
-static Command BuildPortCommandTree()
+static Command BuildPortHelpTree()
 {
     var port = new Command("xloomoport", "Allow/deny/list/remove firewall port rules");
     port.AddCommand(BuildPortAllowDenyCommand("allow", "Allow", null!));

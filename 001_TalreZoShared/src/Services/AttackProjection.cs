@@ -35,11 +35,11 @@ public static class AttackProjection
         if (last7DailyBlocked == null || last7DailyBlocked.Count == 0)
         {
             return new AttackProjectionDto(
-                TomorrowEstimate: 0,
-                Baseline7dAverage: 0,
-                TrendPercent: 0,
+                ProjectedTomorrow: 0,
+                AvgDaily7: 0,
+                TrendPct: 0,
                 Method: "insufficient-data",
-                Message: "Not enough history yet — projections appear after traffic is recorded.");
+                Summary: "Not enough history yet — projections appear after traffic is recorded.");
         }
 
         // The copy lets today's entry be rewritten without touching the caller's list.

@@ -57,7 +57,7 @@ public sealed class CentralTalreZoClient(
     {
         var cfg = options.Value.CentralApi;
         if (string.IsNullOrWhiteSpace(cfg.BaseUrl))
-            return new CentralBlocklistResponse([], page, pageSize, 0);
+            return new CentralBlocklistResponse { Page = page, PageSize = pageSize };
 
         // Bounds are enforced locally: page -3 becomes 1, pageSize 0 becomes 1, and pageSize 1000
         // becomes 500.
@@ -76,7 +76,7 @@ public sealed class CentralTalreZoClient(
         resp.EnsureSuccessStatusCode();
         // A JSON null body yields an empty page rather than a null result.
         return await resp.Content.ReadFromJsonAsync<CentralBlocklistResponse>(JsonOpts, ct)
-               ?? new CentralBlocklistResponse([], page, pageSize, 0);
+               ?? new CentralBlocklistResponse { Page = page, PageSize = pageSize };
     }
 
     public async Task HeartbeatAsync(string appRole, string? productVersion = null, CancellationToken ct = default)

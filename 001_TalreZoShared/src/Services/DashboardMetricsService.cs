@@ -62,8 +62,8 @@ public sealed class DashboardMetricsService : IDashboardMetricsService
             var lastCentral = await _settings.GetAsync("LastCentralSyncUtc", ct);
             var lastPublic = await _settings.GetAsync("LastPublicSyncUtc", ct);
             var autopilot = await _settings.GetBoolAsync("Autopilot", true, ct);
-            // Any mode other than Disabled and PowerDown counts as active panic.
-            var panicActive = mode != ParanoidMode.Disabled && mode != ParanoidMode.PowerDown;
+            // Any mode other than Off and PowerDown counts as active panic.
+            var panicActive = mode != ParanoidMode.Off && mode != ParanoidMode.PowerDown;
 
             // pendingReports skips entries whose Expiry is at or before now, while allTimePending
             // counts pending rows whatever their expiry.
@@ -259,7 +259,7 @@ public sealed class DashboardMetricsService : IDashboardMetricsService
         // The report categories count Pending entries created today per source; Admin entries are
         // shown as "Admin blocks".
         var blockedConnections = traffic.Where(x => x.Action == "Blocked" && x.TimestampUtc >= todayStart).Sum(x => x.HitCount);
-        var userReports = ips.Count(x => x.Status == IpStatus.Pending && x.Source == IpSource.Manual && x.CreatedAt >= todayStart);
+        var userReports = ips.Count(x => x.Status == IpStatus.Pending && x.Source == IpSource.UserReport && x.CreatedAt >= todayStart);
         var centralHits = ips.Count(x => x.Status == IpStatus.Pending && x.Source == IpSource.CentralBlocklist && x.CreatedAt >= todayStart);
         var publicFeeds = ips.Count(x => x.Status == IpStatus.Pending && x.Source == IpSource.PublicBlocklist && x.CreatedAt >= todayStart);
         var portScanners = ips.Count(x => x.Status == IpStatus.Pending && x.Source == IpSource.Admin && x.CreatedAt >= todayStart);
@@ -291,8 +291,8 @@ public sealed class DashboardMetricsService : IDashboardMetricsService
     {
         // Each term is capped: 35 from volume (one point per 20 hits, so 700 reaches it), 20 from
         // unique attackers (ten reach it), 15 from block rate (100% gives 15) and 20 from
-        // last-minute blocks (ten reach it). A jump above 1.5 times yesterday adds 10, and Normal
-        // or Alert mode adds 5. The total can reach 105, so the clamp cuts it to 100. E.g. 200
+        // last-minute blocks (ten reach it). A jump above 1.5 times yesterday adds 10, and Watchful
+        // or Paranoid mode adds 5. The total can reach 105, so the clamp cuts it to 100. E.g. 200
         // hits, 3 attackers, 50% and 2 recent gives 10+6+7.5+4 = 27.5, which rounds to 28.
         double score = 0;
         score += Math.Min(35, attacksToday / 20.0);
@@ -301,7 +301,7 @@ public sealed class DashboardMetricsService : IDashboardMetricsService
         score += Math.Min(20, blockedLastMin * 2.0);
         if (attacksYesterday > 0 && attacksToday > attacksYesterday * 1.5)
             score += 10;
-        if (mode is ParanoidMode.Normal or ParanoidMode.Alert)
+        if (mode is ParanoidMode.Watchful or ParanoidMode.Paranoid)
             score += 5;
         return (int)Math.Clamp(Math.Round(score), 0, 100);
     }

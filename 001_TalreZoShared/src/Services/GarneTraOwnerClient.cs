@@ -43,7 +43,7 @@ public sealed class GarneTraOwnerClient : IGarneTraOwnerClient
         // trimmed so its exact value reaches the service.
         var body = new
         {
-            email = InputSanitizer.SanitizeComment(email, max: 256),
+            email = InputSanitizer.SanitizeComment(email, maxLength: 256),
             apiKey = apiKey.Trim()
         };
 

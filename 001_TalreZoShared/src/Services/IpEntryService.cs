@@ -92,7 +92,7 @@ public sealed class IpEntryService : IIpEntryService
 
             try
             {
-                await _secChain.ReportIpThreatAsync(normalized, cleanComment, urlPath: null, ct);
+                await _secChain.ReportIpThreatAsync(normalized, cleanComment, detailJson: null, ct);
             }
             catch (Exception ex) { _logger.LogWarning(ex, "Failed to report {Ip} to SecChain runtime", normalized); }
         }

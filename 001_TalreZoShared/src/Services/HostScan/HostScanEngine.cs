@@ -206,12 +206,12 @@ public sealed class HostScanEngine : IHostScanEngine
         var stats = _signatures.GetStats();
         // Healthy means at least one signature is loaded, whatever the version or date.
         return new HostScanEngineInfoDto(
-            EngineName: "GarraRio Shield Engine",
+            Engine: "GarraRio Shield Engine",
             EngineVersion: "1.0",
             SignatureCount: stats.SignatureCount,
-            DefinitionsVersion: stats.Version,
-            UpdatedAt: stats.UpdatedAt,
-            Healthy: stats.SignatureCount > 0);
+            ThreatDbVersion: stats.Version,
+            ThreatDbUpdatedAt: stats.UpdatedAt,
+            DeepScanAvailable: stats.SignatureCount > 0);
     }
 
     /// <summary>

@@ -408,10 +408,10 @@ public sealed class HostScanService : IHostScanService
                 LastError: "Status read failed.",
                 UpdatedUtc: DateTime.UtcNow.ToString("O"),
                 LastCompletedUtc: null,
-                QueuedRun: queuedRun,
-                QueuedJobType: job?.Type,
-                QueuedMode: job?.Mode,
-                QueuedRequestedUtc: job?.RequestedUtc,
+                Queued: queuedRun,
+                JobType: job?.Type,
+                JobMode: job?.Mode,
+                JobRequestedUtc: job?.RequestedUtc,
                 CancelRequested: _state.IsCancelRequested());
         }
     }
@@ -1287,10 +1287,10 @@ public sealed class HostScanService : IHostScanService
             LastError: doc.LastError,
             UpdatedUtc: doc.UpdatedUtc,
             LastCompletedUtc: doc.LastCompletedUtc,
-            QueuedRun: queuedRun,
-            QueuedJobType: job?.Type,
-            QueuedMode: job?.Mode,
-            QueuedRequestedUtc: job?.RequestedUtc,
+            Queued: queuedRun,
+            JobType: job?.Type,
+            JobMode: job?.Mode,
+            JobRequestedUtc: job?.RequestedUtc,
             CancelRequested: cancelReq);
     }
 }

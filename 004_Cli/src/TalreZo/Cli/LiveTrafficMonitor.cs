@@ -120,7 +120,7 @@ internal static class LiveTrafficMonitor
 		DashboardLiveDto? live = null;
 		try
 		{
-			live = await metrics.GetLiveAsync(ct: ct);
+			live = await metrics.GetLiveAsync(null, null, ct);
 		}
 		catch
 		{

@@ -102,10 +102,10 @@ public sealed class AdminController(
         if (!body.Confirm)
             return BadRequest(new { error = "Confirm must be true to change firewall mode." });
 
-        // Any value other than "Sole" in any letter case, including null, selects Collaborative.
+        // Any value other than "Sole" in any letter case, including null, selects Integrate.
         var mode = string.Equals(body.Mode, "Sole", StringComparison.OrdinalIgnoreCase)
             ? FirewallMode.Sole
-            : FirewallMode.Collaborative;
+            : FirewallMode.Integrate;
 
         if (mode == FirewallMode.Sole && !body.Confirm)
             return BadRequest(new { error = "Sole mode requires explicit confirmation." });

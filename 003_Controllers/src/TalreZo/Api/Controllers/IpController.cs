@@ -46,7 +46,7 @@ public sealed class IpController : ControllerBase
         {
             // The entry is stored first and the firewall rebuilt after, so the rules include this
             // report; if the write throws, no rebuild happens.
-            var entry = await _ips.ReportAsync(body.Ip, body.Comment, UserName, syncMergerAfter: true, ct);
+            var entry = await _ips.ReportAsync(body.Ip, body.Comment, UserName, forwardCentral: true, ct);
             await _firewallApply.ApplyFromDatabaseAsync(ct);
             return Ok(entry);
         }
