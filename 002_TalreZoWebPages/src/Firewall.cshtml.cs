@@ -60,8 +60,8 @@ public sealed class FirewallModel : PageModel
             var parsed = ParanoidModeService.Parse(mode);
             await _paranoid.SetModeAsync(parsed, User.Identity?.Name, ct);
             await _apply.ApplyFromDatabaseAsync(ct);
-            // Monitor returns before Message is set and redirects to the live traffic page.
-            if (parsed == ParanoidMode.Monitor)
+            // Watchful returns before Message is set and redirects to the live traffic page.
+            if (parsed == ParanoidMode.Watchful)
             {
                 return RedirectToPage("/Traffic");
             }

@@ -19,7 +19,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using ValnerelFoundation.Identity;
 using TalreZo.Shared.Options;
 using TalreZo.Shared.Services;
 

@@ -134,8 +134,8 @@ public sealed class SettingsModel : PageModel
 
     public async Task<IActionResult> OnPostCheckUpdateAsync(CancellationToken ct)
     {
-        // Called with autoApply: false; only the returned versions and message are used below.
-        var result = await _updates.CheckAndApplyAsync(autoApply: false, ct);
+        // Called with apply: false; only the returned versions and message are used below.
+        var result = await _updates.CheckAndApplyAsync(apply: false, ct);
         LatestVersion = result.LatestVersion;
         // An update counts only when the check succeeded, a latest version came back and it
         // compares higher than the installed one. A missing installed version is compared as "0".

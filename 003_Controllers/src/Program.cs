@@ -1,8 +1,8 @@
 /*
  * Configures and runs the API host. It layers an optional machine-wide settings file over the
  * defaults, writes Serilog output to the console and to api.log, and registers the shared core
- * services, controllers and cookie sign-in. It then tries to prepare the database and maps the
- * controllers and a health endpoint.
+ * services, controllers, web pages and cookie sign-in. It then tries to prepare the database and
+ * maps the controllers, the pages and a health endpoint.
  */
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Serilog;
@@ -27,6 +27,8 @@ builder.Host.UseSerilog((ctx, cfg) =>
 
 builder.Services.AddTalreZoCore(builder.Configuration);
 builder.Services.AddControllers();
+// The web pages (002_TalreZoWebPages) are served by this host; their files sit under /src.
+builder.Services.AddRazorPages(o => o.RootDirectory = "/src");
 builder.Services.AddEndpointsApiExplorer();
 builder.Services.AddSwaggerGen();
 
@@ -64,6 +66,7 @@ app.UseSerilogRequestLogging();
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();
+app.MapRazorPages();
 
 // No authorization is attached to this route, so it answers without sign-in.
 app.MapGet("/health", () => Results.Ok(new { status = "ok", service = "TalreZo.Api", utc = DateTime.UtcNow }));

@@ -1,0 +1,123 @@
+// API jobs over HTTP against MariaDB and the stand-in servers (A1-A7, A12-A15).
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Xunit;
+
+namespace TalreZo.Tests;
+
+[Collection("app")]
+public sealed class ApiTests(TalreZoApp app)
+{
+    [Fact]
+    public async Task Health_answers_without_sign_in()
+    {
+        var resp = await app.CreateClient().GetAsync("/health");
+        Assert.Equal(HttpStatusCode.OK, resp.StatusCode);
+        Assert.Contains("\"ok\"", await resp.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Admin_api_needs_sign_in()
+    {
+        var client = app.CreateClient(new() { AllowAutoRedirect = false });
+        var resp = await client.GetAsync("/api/admin/sync-status");
+        Assert.Equal(HttpStatusCode.Redirect, resp.StatusCode);
+        Assert.StartsWith("/Login", resp.Headers.Location!.PathAndQuery);
+    }
+
+    [Fact]
+    public async Task Add_lookup_list_and_remove_an_ip()
+    {
+        var client = await app.SignedInClientAsync();
+        var add = await client.PostAsJsonAsync("/api/ip/add", new { ip = "203.0.113.77", comment = "ssh brute force", status = "Blocked" });
+        Assert.Equal(HttpStatusCode.OK, add.StatusCode);
+
+        var look = await client.GetFromJsonAsync<JsonElement>("/api/ip/lookup?q=203.0.113.77");
+        Assert.Contains(look.EnumerateArray(), e => e.GetProperty("ipAddress").GetString() == "203.0.113.77");
+        var list = await client.GetStringAsync("/api/ip/list?q=brute");
+        Assert.Contains("203.0.113.77", list);
+
+        var remove = await client.DeleteAsync("/api/ip/remove?ip=203.0.113.77");
+        Assert.Equal(HttpStatusCode.OK, remove.StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync("/api/ip/remove?ip=203.0.113.77")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Bad_addresses_are_refused()
+    {
+        var client = await app.SignedInClientAsync();
+        var invalid = await client.PostAsJsonAsync("/api/ip/add", new { ip = "999.1.1.1", comment = "x", status = "Blocked" });
+        Assert.Equal(HttpStatusCode.BadRequest, invalid.StatusCode);
+        var protectedRange = await client.PostAsJsonAsync("/api/ip/report", new { ip = "8.8.8.8", comment = "dns" });
+        Assert.Equal(HttpStatusCode.BadRequest, protectedRange.StatusCode);
+        var badStatus = await client.PostAsJsonAsync("/api/ip/add", new { ip = "203.0.113.5", comment = "x", status = "Maybe" });
+        Assert.Equal(HttpStatusCode.BadRequest, badStatus.StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/api/ip/lookup?q=")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Report_sends_to_central_and_blocks_locally()
+    {
+        var client = await app.SignedInClientAsync();
+        var resp = await client.PostAsJsonAsync("/api/ip/report", new { ip = "198.51.100.99", comment = "port scan" });
+        Assert.Equal(HttpStatusCode.OK, resp.StatusCode);
+        Assert.True(app.Stub.Blocklist.ContainsKey("198.51.100.99"));
+        var look = await client.GetStringAsync("/api/ip/lookup?q=198.51.100.99");
+        Assert.Contains("198.51.100.99", look);
+    }
+
+    [Fact]
+    public async Task Override_whitelists_and_rejects_unknown_modes()
+    {
+        var client = await app.SignedInClientAsync();
+        var ok = await client.PostAsJsonAsync("/api/ip/override", new { ip = "203.0.113.50", mode = "whitelist", comment = "office" });
+        Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
+        var entry = await ok.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("Whitelisted", entry.GetProperty("status").ToString());
+        var bad = await client.PostAsJsonAsync("/api/ip/override", new { ip = "203.0.113.50", mode = "greylist", comment = "" });
+        Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
+    }
+
+    [Fact]
+    public async Task Public_and_central_sync_import_from_the_stand_ins()
+    {
+        var client = await app.SignedInClientAsync();
+        app.Stub.Blocklist["192.0.2.44"] = new Stubs.CentralItem("192.0.2.44", "deny", "central intel", DateTime.UtcNow, "node-x", "central");
+
+        var pub = await (await client.PostAsync("/api/admin/sync/public", null)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(pub.GetProperty("synced").GetInt32() >= 6);
+        var central = await (await client.PostAsync("/api/admin/sync/central", null)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(central.GetProperty("synced").GetInt32() >= 1);
+
+        Assert.Contains("192.0.2.44", await client.GetStringAsync("/api/ip/list?source=CentralBlocklist&pageSize=100"));
+        Assert.Contains("203.0.113.10", await client.GetStringAsync("/api/ip/list?source=PublicBlocklist&pageSize=100"));
+        var status = await client.GetFromJsonAsync<JsonElement>("/api/admin/sync-status");
+        Assert.Equal(JsonValueKind.String, status.GetProperty("lastCentralSyncUtc").ValueKind);
+        Assert.Equal(JsonValueKind.String, status.GetProperty("lastPublicSyncUtc").ValueKind);
+        Assert.Contains("sync-central", await client.GetStringAsync("/api/admin/audit"));
+    }
+
+    [Fact]
+    public async Task Firewall_mode_needs_confirmation_and_is_stored()
+    {
+        var client = await app.SignedInClientAsync();
+        var refused = await client.PostAsJsonAsync("/api/admin/firewall-mode", new { mode = "sole", confirm = false });
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        var ok = await client.PostAsJsonAsync("/api/admin/firewall-mode", new { mode = "integrate", confirm = true });
+        Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
+        var status = await client.GetFromJsonAsync<JsonElement>("/api/admin/sync-status");
+        Assert.Equal("Integrate", status.GetProperty("firewallMode").GetString());
+    }
+
+    [Fact]
+    public async Task Dashboard_and_live_view_report_counts()
+    {
+        var client = await app.SignedInClientAsync();
+        await client.PostAsJsonAsync("/api/ip/add", new { ip = "203.0.113.91", comment = "dash", status = "Blocked" });
+        var dash = await client.GetFromJsonAsync<JsonElement>("/api/admin/dashboard");
+        Assert.True(dash.GetProperty("blocked").GetInt32() >= 1);
+        var live = await client.GetAsync("/api/admin/dashboard/live");
+        Assert.Equal(HttpStatusCode.OK, live.StatusCode);
+    }
+}
