@@ -22,8 +22,8 @@ public sealed class ApiTests(TalreZoApp app)
     {
         var client = app.CreateClient(new() { AllowAutoRedirect = false });
         var resp = await client.GetAsync("/api/admin/sync-status");
-        Assert.Equal(HttpStatusCode.Redirect, resp.StatusCode);
-        Assert.StartsWith("/Login", resp.Headers.Location!.PathAndQuery);
+        // ASP.NET Core 10 answers API endpoints with 401 instead of the login redirect.
+        Assert.Equal(HttpStatusCode.Unauthorized, resp.StatusCode);
     }
 
     [Fact]
@@ -73,8 +73,8 @@ public sealed class ApiTests(TalreZoApp app)
         var client = await app.SignedInClientAsync();
         var ok = await client.PostAsJsonAsync("/api/ip/override", new { ip = "203.0.113.50", mode = "whitelist", comment = "office" });
         Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
-        var entry = await ok.Content.ReadFromJsonAsync<JsonElement>();
-        Assert.Equal("Whitelisted", entry.GetProperty("status").ToString());
+        var look = await client.GetFromJsonAsync<JsonElement>("/api/ip/lookup?q=203.0.113.50");
+        Assert.Equal("Whitelisted", look[0].GetProperty("status").GetString());
         var bad = await client.PostAsJsonAsync("/api/ip/override", new { ip = "203.0.113.50", mode = "greylist", comment = "" });
         Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
     }
