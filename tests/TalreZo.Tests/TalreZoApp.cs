@@ -61,6 +61,7 @@ public sealed class TalreZoApp : WebApplicationFactory<Program>, IAsyncLifetime
         ["TalreZo:PublicFeeds:SpamhausDrop:Url"] = StubUrl + "/feeds/drop.txt",
         ["TalreZo:PublicFeeds:DShield:Url"] = StubUrl + "/feeds/block.txt",
         ["TalreZo:HostScan:Enabled"] = "true",
+        ["TalreZo:HostScan:AutoQuarantine"] = "true",
         ["TalreZo:HostScan:ThreatDefinitionsUrl"] = StubUrl + "/hostscan/threat-db.json",
         ["TalreZo:HostScan:CacheDirectory"] = Path.Combine(StateDir, "host-scan"),
         ["TalreZo:HostScan:QuarantineDirectory"] = Path.Combine(StateDir, "quarantine"),
