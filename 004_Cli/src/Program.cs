@@ -84,7 +84,9 @@ static async Task<int> MainAsync(string[] args)
     cli.AddCommand(BuildTrafficCommand(sp));
     cli.AddCommand(BuildHostScanCommand(sp));
     cli.AddCommand(BuildPortCommandTree(sp));
-    return await cli.InvokeAsync(args);
+    // A handler that sets Environment.ExitCode (update) keeps it when the parser itself succeeds.
+    var code = await cli.InvokeAsync(args);
+    return code != 0 ? code : Environment.ExitCode;
 }
 
 /// <summary>True when any argument is a real subcommand (not -h/--help).</summary>
