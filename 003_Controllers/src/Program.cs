@@ -29,6 +29,7 @@ builder.Services.AddTalreZoCore(builder.Configuration);
 builder.Services.AddControllers();
 // The web pages (002_TalreZoWebPages) are served by this host; their files sit under /src.
 builder.Services.AddRazorPages(o => o.RootDirectory = "/src");
+builder.Services.AddScoped<TalreZo.Web.Services.WebsiteSettingsService>();
 builder.Services.AddEndpointsApiExplorer();
 builder.Services.AddSwaggerGen();
 
