@@ -117,7 +117,9 @@ public sealed class ApiTests(TalreZoApp app)
         await client.PostAsJsonAsync("/api/ip/add", new { ip = "203.0.113.91", comment = "dash", status = "Blocked" });
         var dash = await client.GetFromJsonAsync<JsonElement>("/api/admin/dashboard");
         Assert.True(dash.GetProperty("blocked").GetInt32() >= 1);
-        var live = await client.GetAsync("/api/admin/dashboard/live");
-        Assert.Equal(HttpStatusCode.OK, live.StatusCode);
+        await client.PostAsJsonAsync("/api/ip/override", new { ip = "203.0.113.92", mode = "whitelist", comment = "dash" });
+        var whitelisted = (await client.GetFromJsonAsync<JsonElement>("/api/admin/dashboard")).GetProperty("whitelisted").GetInt32();
+        var live = await client.GetFromJsonAsync<JsonElement>("/api/admin/dashboard/live");
+        Assert.Equal(whitelisted, live.GetProperty("kpis").GetProperty("whitelisted").GetInt32());
     }
 }

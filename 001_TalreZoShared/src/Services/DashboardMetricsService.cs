@@ -156,8 +156,8 @@ public sealed class DashboardMetricsService : IDashboardMetricsService
 
             var kpis = new DashboardKpisDto(
                 allTimePending,
-                whitelisted,
                 pendingReports,
+                whitelisted,
                 attacksToday,
                 attacksYesterday,
                 changePct,
