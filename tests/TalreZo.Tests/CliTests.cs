@@ -128,7 +128,7 @@ public sealed class CliTests(TalreZoApp app)
         await TalreZoAsync("hostscan", "refresh");
         await TalreZoAsync("hostscan", "process");
         var planted = Path.Combine(Directory.CreateDirectory(Path.Combine(app.StateDir, "scan")).FullName, "cli-eicar.txt");
-        File.WriteAllText(planted, "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+        File.WriteAllText(planted, TalreZoApp.Eicar);
 
         Assert.Equal(0, (await TalreZoAsync("hostscan", "start", "--mode", "virus")).Code);
         Assert.Contains("Queued: True", (await TalreZoAsync("hostscan", "status")).Output);

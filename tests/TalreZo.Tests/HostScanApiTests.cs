@@ -12,7 +12,6 @@ namespace TalreZo.Tests;
 [Collection("app")]
 public sealed class HostScanApiTests(TalreZoApp app)
 {
-    private const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
     private string ScanRoot => Directory.CreateDirectory(Path.Combine(app.StateDir, "scan")).FullName;
 
     private async Task<JsonElement> RunAsync(HttpClient client, string path, object? body = null)
@@ -46,7 +45,7 @@ public sealed class HostScanApiTests(TalreZoApp app)
         var client = await ReadyClientAsync();
         var infected = Path.Combine(ScanRoot, "eicar.txt");
         var miner = Path.Combine(ScanRoot, "xmrig");
-        File.WriteAllText(infected, Eicar);
+        File.WriteAllText(infected, TalreZoApp.Eicar);
         File.WriteAllText(miner, "binary");
 
         var status = await RunAsync(client, "/api/hostscan/start", new { mode = "full" });
@@ -56,7 +55,7 @@ public sealed class HostScanApiTests(TalreZoApp app)
         var quarantine = await client.GetFromJsonAsync<JsonElement>("/api/hostscan/quarantine");
         var id = quarantine.EnumerateArray().Single(q => q.GetProperty("originalPath").GetString() == infected).GetProperty("id").GetString();
         await RunAsync(client, $"/api/hostscan/quarantine/{id}/restore");
-        Assert.Equal(Eicar, File.ReadAllText(infected));
+        Assert.Equal(TalreZoApp.Eicar, File.ReadAllText(infected));
 
         var minerId = quarantine.EnumerateArray().Single(q => q.GetProperty("originalPath").GetString() == miner).GetProperty("id").GetString();
         await RunAsync(client, $"/api/hostscan/quarantine/{minerId}/delete");
@@ -69,7 +68,7 @@ public sealed class HostScanApiTests(TalreZoApp app)
     {
         var client = await ReadyClientAsync();
         var file = Path.Combine(ScanRoot, "known-good.txt");
-        File.WriteAllText(file, Eicar);
+        File.WriteAllText(file, TalreZoApp.Eicar);
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/hostscan/ignored", new { path = file, reason = "test vector" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/hostscan/ignored", new { path = " " })).StatusCode);
         Assert.Contains("known-good.txt", await client.GetStringAsync("/api/hostscan/ignored"));

@@ -22,6 +22,7 @@ public sealed class TalreZoApp : WebApplicationFactory<Program>, IAsyncLifetime
 {
     public const string AdminEmail = "admin@talrezo.local";
     public const string AdminPassword = "admin-password";
+    public const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
 
     private Microsoft.AspNetCore.Builder.WebApplication? _stub;
     public string StubUrl { get; private set; } = "";
@@ -81,20 +82,23 @@ public sealed class TalreZoApp : WebApplicationFactory<Program>, IAsyncLifetime
     public async Task<HttpClient> SignedInClientAsync()
     {
         var client = CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-        var resp = await PostFormAsync(client, "/Login", new()
-        {
-            ["Step"] = "credentials", ["EmailOrUserName"] = AdminEmail, ["Password"] = AdminPassword,
-        });
+        var resp = await PostFormAsync(client, "/Login", CredentialsForm(AdminPassword));
         Assert.Equal(HttpStatusCode.Redirect, resp.StatusCode);
         return client;
     }
+
+    /// <summary>The Login page's first-step form for the instance owner.</summary>
+    public static Dictionary<string, string> CredentialsForm(string password) =>
+        new() { ["Step"] = "credentials", ["EmailOrUserName"] = AdminEmail, ["Password"] = password };
+
+    public static string AntiforgeryToken(string html) =>
+        Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
 
     /// <summary>Loads the page for its antiforgery token, then posts the form to it.</summary>
     public static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string page, Dictionary<string, string> form, string? handler = null)
     {
         var html = await client.GetStringAsync(page);
-        var token = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-        form["__RequestVerificationToken"] = token;
+        form["__RequestVerificationToken"] = AntiforgeryToken(html);
         var url = handler is null ? page : $"{page}?handler={handler}";
         return await client.PostAsync(url, new FormUrlEncodedContent(form));
     }

@@ -12,16 +12,13 @@ namespace TalreZo.Tests;
 [Collection("app")]
 public sealed class WebPageTests(TalreZoApp app)
 {
-    private static string Token(string html) =>
-        Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-
     private static Task<HttpResponseMessage> Post(HttpClient c, string url, string html, Dictionary<string, string> form)
     {
-        form["__RequestVerificationToken"] = Token(html);
+        form["__RequestVerificationToken"] = TalreZoApp.AntiforgeryToken(html);
         return c.PostAsync(url, new FormUrlEncodedContent(form));
     }
 
-    private static async Task<string> PostPage(HttpClient c, string page, string handler, Dictionary<string, string> form)
+    private static async Task<string> PostPage(HttpClient c, string page, string? handler, Dictionary<string, string> form)
     {
         var resp = await TalreZoApp.PostFormAsync(c, page, form, handler);
         Assert.Equal(HttpStatusCode.OK, resp.StatusCode);
@@ -51,7 +48,7 @@ public sealed class WebPageTests(TalreZoApp app)
     public async Task Login_refuses_a_wrong_password()
     {
         var client = app.CreateClient(new() { AllowAutoRedirect = false });
-        var html = await PostPage(client, "/Login", null!, new() { ["Step"] = "credentials", ["EmailOrUserName"] = TalreZoApp.AdminEmail, ["Password"] = "wrong" });
+        var html = await PostPage(client, "/Login", null, TalreZoApp.CredentialsForm("wrong"));
         Assert.Contains("Invalid credentials.", html);
     }
 
@@ -63,14 +60,14 @@ public sealed class WebPageTests(TalreZoApp app)
         try
         {
             var client = app.CreateClient(new() { AllowAutoRedirect = false });
-            var step = await PostPage(client, "/Login", null!, new() { ["Step"] = "credentials", ["EmailOrUserName"] = TalreZoApp.AdminEmail, ["Password"] = TalreZoApp.AdminPassword });
+            var step = await PostPage(client, "/Login", null, TalreZoApp.CredentialsForm(TalreZoApp.AdminPassword));
             Assert.Contains("Authenticator MFA is required", step);
 
             var bad = await Post(client, "/Login?handler=Mfa", step, new() { ["Step"] = "mfa", ["MfaCode"] = "000000" });
             var retry = await bad.Content.ReadAsStringAsync();
             Assert.Contains("Invalid or expired code.", retry);
             // The stand-in spends the ticket on a wrong code, so sign in again for the right one.
-            step = await PostPage(client, "/Login", null!, new() { ["Step"] = "credentials", ["EmailOrUserName"] = TalreZoApp.AdminEmail, ["Password"] = TalreZoApp.AdminPassword });
+            step = await PostPage(client, "/Login", null, TalreZoApp.CredentialsForm(TalreZoApp.AdminPassword));
             var ok = await Post(client, "/Login?handler=Mfa", step, new() { ["Step"] = "mfa", ["MfaCode"] = new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp() });
             Assert.Equal(HttpStatusCode.Redirect, ok.StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/Dashboard")).StatusCode);
@@ -85,7 +82,7 @@ public sealed class WebPageTests(TalreZoApp app)
         try
         {
             var client = app.CreateClient(new() { AllowAutoRedirect = false });
-            var step = await PostPage(client, "/Login", null!, new() { ["Step"] = "credentials", ["EmailOrUserName"] = TalreZoApp.AdminEmail, ["Password"] = TalreZoApp.AdminPassword });
+            var step = await PostPage(client, "/Login", null, TalreZoApp.CredentialsForm(TalreZoApp.AdminPassword));
             var key = Regex.Match(step, "Manual key: <code>([A-Z2-7]+)</code>").Groups[1].Value;
             Assert.NotEmpty(key);
             var ok = await Post(client, "/Login?handler=Enroll", step, new() { ["Step"] = "enroll", ["MfaCode"] = new Totp(Base32Encoding.ToBytes(key)).ComputeTotp() });
@@ -105,9 +102,9 @@ public sealed class WebPageTests(TalreZoApp app)
             ["Password"] = "Passw0rd!long", ["ConfirmPassword"] = "Passw0rd!long",
             ["AcceptTos"] = "true", ["AcceptRefund"] = "true", ["AcceptPrivacy"] = "true",
         };
-        await PostPage(client, "/Register", null!, form());
+        await PostPage(client, "/Register", null, form());
         Assert.Contains(app.Stub.Accounts.Values, a => a.Email == "web@talrezo.local");
-        var again = await PostPage(client, "/Register", null!, form());
+        var again = await PostPage(client, "/Register", null, form());
         Assert.Contains("color:var(--danger)", again);
     }
 
@@ -177,9 +174,9 @@ public sealed class WebPageTests(TalreZoApp app)
     public async Task Report_page_blocks_and_checks_its_tags()
     {
         var client = await app.SignedInClientAsync();
-        Assert.Contains("IP reported and blocked locally.", await PostPage(client, "/Report", null!, new() { ["Ip"] = "198.51.100.141", ["Comment"] = "ssh" }));
+        Assert.Contains("IP reported and blocked locally.", await PostPage(client, "/Report", null, new() { ["Ip"] = "198.51.100.141", ["Comment"] = "ssh" }));
         Assert.True(app.Stub.Blocklist.ContainsKey("198.51.100.141"));
-        Assert.DoesNotContain("IP reported", await PostPage(client, "/Report", null!, new() { ["Ip"] = "198.51.100.142", ["Comment"] = "no-such-tag" }));
+        Assert.DoesNotContain("IP reported", await PostPage(client, "/Report", null, new() { ["Ip"] = "198.51.100.142", ["Comment"] = "no-such-tag" }));
     }
 
     [Fact]
