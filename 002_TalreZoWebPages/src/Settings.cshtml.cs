@@ -1,6 +1,6 @@
 /*
  * Backs the settings page. OnGetAsync fills the view properties from the settings store, falling
- * back to the configured TalreZoOptions, and adds the 50 newest audit entries and the installed
+ * back to the configured TalreZoOptions, after LoadAsync (Settings.2), and adds the 50 newest audit entries and the installed
  * package version. Each POST handler does one action: binding the central account, checking for
  * updates, toggling Autopilot, switching firewall mode or syncing public feeds. It then sets
  * Message or Error and either redirects or calls OnGetAsync again, so the rerendered page shows
@@ -21,7 +21,7 @@ using TalreZo.Shared.Services.Firewall;
 namespace TalreZo.Web.Pages;
 
 [Authorize]
-public sealed class SettingsModel : PageModel
+public sealed partial class SettingsModel : PageModel
 {
     private readonly ISettingsService _settings;
     private readonly IPublicFeedSyncService _feeds;
@@ -40,8 +40,16 @@ public sealed class SettingsModel : PageModel
         IAuditService audit,
         IGarneTraOwnerClient owners,
         IPackageUpdateService updates,
-        IOptions<TalreZoOptions> options)
+        IOptions<TalreZoOptions> options,
+        TalreZo.Web.Services.TalreZoControlClient client,
+        TalreZo.Web.Services.IpeirosReadinessService readiness,
+        TalreZo.Web.Services.TalreZoServiceLockReader serviceLock,
+        Shared.Data.TalreZoDbContext db)
     {
+        _client = client;
+        _readiness = readiness;
+        _serviceLock = serviceLock;
+        _db = db;
         _settings = settings;
         _feeds = feeds;
         _firewall = firewall;
@@ -74,6 +82,7 @@ public sealed class SettingsModel : PageModel
 
     public async Task OnGetAsync(CancellationToken ct)
     {
+        await LoadAsync();
         // The configured daemon Autopilot value is passed as the default for when no stored
         // setting exists.
         Autopilot = await _settings.GetBoolAsync("Autopilot", _options.Value.Daemon.Autopilot, ct);

@@ -30,6 +30,9 @@ builder.Services.AddControllers();
 // The web pages (002_TalreZoWebPages) are served by this host; their files sit under /src.
 builder.Services.AddRazorPages(o => o.RootDirectory = "/src");
 builder.Services.AddScoped<TalreZo.Web.Services.WebsiteSettingsService>();
+builder.Services.AddScoped<TalreZo.Web.Services.TalreZoControlClient>();
+builder.Services.AddScoped<TalreZo.Web.Services.IpeirosReadinessService>();
+builder.Services.AddSingleton<TalreZo.Web.Services.TalreZoServiceLockReader>();
 builder.Services.AddEndpointsApiExplorer();
 builder.Services.AddSwaggerGen();
 

@@ -112,7 +112,9 @@ public sealed class WebPageTests(TalreZoApp app)
     public async Task Dashboard_shows_counts_and_serves_live_metrics()
     {
         var client = await app.SignedInClientAsync();
-        Assert.Contains("Firewall mode:", await client.GetStringAsync("/Dashboard"));
+        var html = WebUtility.HtmlDecode(await client.GetStringAsync("/Dashboard"));
+        Assert.Contains("Firewall mode:", html);
+        Assert.Contains("\"available\":true", html);
         var live = await client.GetAsync("/Dashboard?handler=Live");
         Assert.Equal("application/json", live.Content.Headers.ContentType!.MediaType);
     }
@@ -188,7 +190,9 @@ public sealed class WebPageTests(TalreZoApp app)
         Assert.Contains("Update available: 99.0.0", await PostPage(client, "/Settings", "CheckUpdate", new()));
 
         await TalreZoApp.PostFormAsync(client, "/Settings", new() { ["enabled"] = "false" }, "Autopilot");
-        Assert.Contains("Current: off", await client.GetStringAsync("/Settings"));
+        var settingsPage = await client.GetStringAsync("/Settings");
+        Assert.Contains("Current: off", settingsPage);
+        Assert.Contains("Service: Idle", settingsPage);
         await TalreZoApp.PostFormAsync(client, "/Settings", new() { ["enabled"] = "true" }, "Autopilot");
 
         Assert.Contains("Integrate mode saved.", await PostPage(client, "/Settings", "Mode", new() { ["mode"] = "Integrate", ["confirm"] = "true" }));
