@@ -1,17 +1,16 @@
 /*
  * The rest of the settings page: LoadAsync fills the runtime state, firewall configuration,
- * service-lock status, readiness and recent audit entries, and OnGetAsync runs it first.
+ * service-lock status and readiness, and OnGetAsync runs it first. The audit entries are the
+ * 50 that OnGetAsync loads.
  */
 namespace TalreZo.Web.Pages;
 
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using TalreZo.Web.Services;
 using TalreZo.Shared.Dtos;
-using TalreZo.Shared.Data;
 using TalreZo.Shared.Options;
 
 [Authorize]
@@ -20,7 +19,6 @@ public sealed partial class SettingsModel : PageModel
     private readonly TalreZoControlClient _client;
     private readonly IpeirosReadinessService _readiness;
     private readonly TalreZoServiceLockReader _serviceLock;
-    private readonly TalreZoDbContext _db;
 
     public SyncStatusDto? State { get; private set; }
 
@@ -52,12 +50,6 @@ public sealed partial class SettingsModel : PageModel
                     ServiceLock,
                     HttpContext.RequestAborted)
                 .ConfigureAwait(false);
-            // Returns the 40 newest entries without change tracking, since the page only displays
-            // them.
-            Audit = await _db.AuditLogs.AsNoTracking()
-                .OrderByDescending(a => a.Timestamp)
-                .Take(40)
-                .ToListAsync().ConfigureAwait(true);
         }
         catch (Exception ex)
         {

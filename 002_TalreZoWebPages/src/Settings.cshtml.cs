@@ -1,7 +1,7 @@
 /*
- * Backs the settings page. OnGetAsync fills the view properties from the settings store, falling
- * back to the configured TalreZoOptions, after LoadAsync (Settings.2), and adds the 50 newest audit entries and the installed
- * package version. Each POST handler does one action: binding the central account, checking for
+ * Backs the settings page. OnGetAsync runs LoadAsync (Settings.2), fills the view properties from
+ * the settings store, falling back to the configured TalreZoOptions, and adds the 50 newest audit
+ * entries and the installed package version. Each POST handler does one action: binding the central account, checking for
  * updates, toggling Autopilot, switching firewall mode or syncing public feeds. It then sets
  * Message or Error and either redirects or calls OnGetAsync again, so the rerendered page shows
  * fresh values next to the outcome. The mode and feed handlers call ApplyFromDatabaseAsync after
@@ -43,13 +43,11 @@ public sealed partial class SettingsModel : PageModel
         IOptions<TalreZoOptions> options,
         TalreZo.Web.Services.TalreZoControlClient client,
         TalreZo.Web.Services.IpeirosReadinessService readiness,
-        TalreZo.Web.Services.TalreZoServiceLockReader serviceLock,
-        Shared.Data.TalreZoDbContext db)
+        TalreZo.Web.Services.TalreZoServiceLockReader serviceLock)
     {
         _client = client;
         _readiness = readiness;
         _serviceLock = serviceLock;
-        _db = db;
         _settings = settings;
         _feeds = feeds;
         _firewall = firewall;

@@ -16,14 +16,23 @@ namespace TalreZo.Web.Services;
 
 public sealed class TalreZoControlClient(IIpEntryService ips, ISettingsService settings, IOptions<TalreZoOptions> options)
 {
-    public async Task<SyncStatusDto> GetRuntimeStateAsync()
+    /// <summary>
+    /// Combines dashboard counts with timestamps and flags from the settings store, and uses
+    /// configured options when a setting is missing; the API's sync status returns it as is.
+    /// </summary>
+    public async Task<SyncStatusDto> GetRuntimeStateAsync(CancellationToken ct = default)
     {
-        var stats = await ips.GetDashboardStatsAsync();
-        var autopilot = await settings.GetBoolAsync("Autopilot", options.Value.Daemon.Autopilot);
-        var mode = await settings.GetAsync("FirewallMode") ?? options.Value.Firewall.Mode;
+        var stats = await ips.GetDashboardStatsAsync(ct);
+        var lastCentral = await settings.GetAsync("LastCentralSyncUtc", ct);
+        var lastPublic = await settings.GetAsync("LastPublicSyncUtc", ct);
+        // The configured daemon autopilot value is passed as the default for when no stored flag
+        // exists.
+        var autopilot = await settings.GetBoolAsync("Autopilot", options.Value.Daemon.Autopilot, ct);
+        // The configured mode is used only when the stored setting is null.
+        var mode = await settings.GetAsync("FirewallMode", ct) ?? options.Value.Firewall.Mode;
         return new SyncStatusDto(
-            ParseUtc(await settings.GetAsync("LastCentralSyncUtc")),
-            ParseUtc(await settings.GetAsync("LastPublicSyncUtc")),
+            ParseUtc(lastCentral),
+            ParseUtc(lastPublic),
             autopilot,
             mode,
             stats.Blocked,
@@ -32,8 +41,16 @@ public sealed class TalreZoControlClient(IIpEntryService ips, ISettingsService s
 
     public Task<FirewallOptions> GetFirewallConfigurationAsync() => Task.FromResult(options.Value.Firewall);
 
-    private static DateTime? ParseUtc(string? value) =>
-        DateTime.TryParse(value, null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var d) ? d : null;
+    private static DateTime? ParseUtc(string? s)
+    {
+        // Null or unparsable text yields null, so the status shows no sync time instead of
+        // failing.
+        if (!DateTime.TryParse(s, out var dt))
+            return null;
+        // An "O" string ending in Z parses as local time and converts back to the same UTC
+        // instant, while text without an offset is treated as local time.
+        return dt.ToUniversalTime();
+    }
 }
 
 public enum TalreZoServiceStatus

@@ -1,9 +1,8 @@
 /*
  * Serves admin-only HTTP endpoints that report sync state and push changes into the blocklist and
  * firewall. Each POST action does its work, then reapplies firewall rules from the database, then
- * writes an audit entry naming the calling user. Sync status combines dashboard counts with
- * timestamps and flags from the settings store, and uses configured options when a setting is
- * missing.
+ * writes an audit entry naming the calling user. Sync status is the web control client's runtime
+ * state.
  */
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -31,27 +30,12 @@ public sealed class AdminController(
     IFirewallEngine firewall,
     IFirewallApplyService firewallApply,
     IOptions<TalreZoOptions> options,
-    IAuditService audit) : ControllerBase
+    IAuditService audit,
+    TalreZo.Web.Services.TalreZoControlClient control) : ControllerBase
 {
     [HttpGet("sync-status")]
-    public async Task<IActionResult> SyncStatus(CancellationToken ct)
-    {
-        var stats = await ips.GetDashboardStatsAsync(ct);
-        var lastCentral = await settings.GetAsync("LastCentralSyncUtc", ct);
-        var lastPublic = await settings.GetAsync("LastPublicSyncUtc", ct);
-        // The configured daemon autopilot value is passed as the default for when no stored flag
-        // exists.
-        var autopilot = await settings.GetBoolAsync("Autopilot", options.Value.Daemon.Autopilot, ct);
-        // The configured mode is used only when the stored setting is null.
-        var mode = await settings.GetAsync("FirewallMode", ct) ?? options.Value.Firewall.Mode;
-        return Ok(new SyncStatusDto(
-            ParseUtc(lastCentral),
-            ParseUtc(lastPublic),
-            autopilot,
-            mode,
-            stats.Blocked,
-            "ok"));
-    }
+    public async Task<IActionResult> SyncStatus(CancellationToken ct) =>
+        Ok(await control.GetRuntimeStateAsync(ct));
 
     [HttpPost("sync/public")]
     public async Task<IActionResult> ForcePublicSync(CancellationToken ct)
@@ -85,7 +69,7 @@ public sealed class AdminController(
             page++;
         }
 
-        // The timestamp is written in the round-trip "O" format, which ParseUtc reads back, and
+        // The timestamp is written in the round-trip "O" format, which TalreZoControlClient.ParseUtc reads back, and
         // only after every page is upserted.
         await settings.SetAsync("LastCentralSyncUtc", DateTime.UtcNow.ToString("O"), ct);
         await firewallApply.ApplyFromDatabaseAsync(ct);
@@ -144,16 +128,5 @@ public sealed class AdminController(
         // The take value is forwarded unchanged, with 100 used when the query omits it.
         var rows = await audit.RecentAsync(take, ct);
         return Ok(rows);
-    }
-
-    internal static DateTime? ParseUtc(string? s)
-    {
-        // Null or unparsable text yields null, so the status shows no sync time instead of
-        // failing.
-        if (!DateTime.TryParse(s, out var dt))
-            return null;
-        // An "O" string ending in Z parses as local time and converts back to the same UTC
-        // instant, while text without an offset is treated as local time.
-        return dt.ToUniversalTime();
     }
 }
