@@ -216,4 +216,25 @@ CREATE TABLE IF NOT EXISTS talrezo_traffic_events (
         if (string.IsNullOrWhiteSpace(paranoid))
             await settings.SetAsync("ParanoidMode", TalreZo.Shared.Enums.ParanoidMode.Off.ToString(), ct);
     }
+
+    /// <summary>
+    /// One stored setting read before the host's container exists (for example FileLogging, which
+    /// `talrezo log on|off` stores, when the logger is built). Null when the settings table can't
+    /// be read yet (no connection string, no database, first start) or the key is unset.
+    /// </summary>
+    public static string? ReadStoredSetting(IConfiguration configuration, string key)
+    {
+        var cs = configuration.GetConnectionString("TalreZo") ?? configuration["TalreZo:ConnectionString"];
+        try
+        {
+            var options = new DbContextOptionsBuilder<TalreZoDbContext>()
+                .UseMySql(cs, new MySqlServerVersion(new Version(8, 0, 36))).Options;
+            using var db = new TalreZoDbContext(options);
+            return new SettingsService(db).GetAsync(key).GetAwaiter().GetResult();
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
 }

@@ -1,6 +1,7 @@
 /*
  * Configures and runs the API host. It layers an optional machine-wide settings file over the
- * defaults, writes Serilog output to the console and to api.log, and registers the shared core
+ * defaults, writes Serilog output to the console and to api.log (unless FileLogging, stored by
+ * `talrezo log` or configured, is off), and registers the shared core
  * services, controllers, web pages and cookie sign-in. It then tries to prepare the database and
  * maps the controllers, the pages and a health endpoint.
  */
@@ -17,11 +18,17 @@ builder.Configuration.AddJsonFile("/etc/talrezo/appsettings.json", optional: tru
 
 builder.Host.UseSerilog((ctx, cfg) =>
 {
+    // FileLogging stored by `talrezo log on|off` wins over the configured value when it can be read.
+    var fileLogging = ServiceCollectionExtensions.ReadStoredSetting(ctx.Configuration, "FileLogging");
+    var logConfiguration = fileLogging is null
+        ? ctx.Configuration
+        : new ConfigurationBuilder().AddConfiguration(ctx.Configuration)
+            .AddInMemoryCollection([new("TalreZo:Logging:FileLogging", fileLogging)]).Build();
     TalreZoFileLogging.WriteToTalreZoFile(
             cfg.MinimumLevel.Information()
                .Enrich.FromLogContext()
                .WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}"),
-            ctx.Configuration,
+            logConfiguration,
             "api.log");
 });
 

@@ -1,6 +1,6 @@
-// The talrezo command line run as a process from a shell-like start: settings come from the
-// environment, as CliConfiguration reads them, pointed at the test database and the stand-ins.
-using System.Diagnostics;
+// The talrezo command line run as a process (TalreZoApp.TalreZoAsync).
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using TalreZo.Shared.Services;
 using Xunit;
@@ -10,25 +10,7 @@ namespace TalreZo.Tests;
 [Collection("app")]
 public sealed class CliTests(TalreZoApp app)
 {
-    private async Task<(int Code, string Output)> TalreZoAsync(params string[] args)
-    {
-        var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "talrezo"))
-        {
-            WorkingDirectory = Directory.CreateDirectory(app.StateDir).FullName,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            RedirectStandardInput = true,
-        };
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        foreach (var (key, value) in app.Settings) psi.Environment[key.Replace(":", "__")] = value;
-        psi.Environment["COLUMNS"] = "200";
-        using var p = Process.Start(psi)!;
-        p.StandardInput.Close();
-        var stdout = p.StandardOutput.ReadToEndAsync();
-        var stderr = p.StandardError.ReadToEndAsync();
-        await p.WaitForExitAsync();
-        return (p.ExitCode, await stdout + await stderr);
-    }
+    private Task<(int Code, string Output)> TalreZoAsync(params string[] args) => app.TalreZoAsync(args);
 
     [Fact]
     public async Task Status_prints_counts_and_modes()
@@ -69,11 +51,24 @@ public sealed class CliTests(TalreZoApp app)
         Assert.Equal("Whitelisted", Assert.Single(rows).Status);
     }
 
+    /// <summary>Starts another API host on the test database with its own log folder; true when it wrote api*.log.</summary>
+    private async Task<bool> HostWritesApiLogAsync()
+    {
+        var dir = Path.Combine(app.StateDir, "logs-" + Guid.NewGuid().ToString("N"));
+        await using (var host = app.WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
+                         c.AddInMemoryCollection([new("TalreZo:Logging:FilePath", Path.Combine(dir, "talrezo.log"))]))))
+            await host.CreateClient().GetAsync("/health");
+        return Directory.Exists(dir) && Directory.EnumerateFiles(dir, "api*.log").Any();
+    }
+
     [Fact]
     public async Task Autopilot_log_and_mode_store_their_settings()
     {
         Assert.Contains("Autopilot off", (await TalreZoAsync("autopilot", "off")).Output);
+        Assert.Contains("File logging off", (await TalreZoAsync("log", "off")).Output);
+        Assert.False(await HostWritesApiLogAsync());
         Assert.Contains("File logging on", (await TalreZoAsync("log", "on")).Output);
+        Assert.True(await HostWritesApiLogAsync());
         Assert.Contains("Mode set to Integrate", (await TalreZoAsync("mode", "integrate")).Output);
         using var scope = app.Services.CreateScope();
         var settings = scope.ServiceProvider.GetRequiredService<ISettingsService>();
@@ -97,7 +92,11 @@ public sealed class CliTests(TalreZoApp app)
     [Fact]
     public async Task Paranoid_modes_switch_and_apply()
     {
+        // Watchful only logs NEW connections and returns (Paranoid's DROP: the Firewall page test).
         Assert.Contains("Mode → Watchful", (await TalreZoAsync("paranoid", "watchful")).Output);
+        var watchful = TalreZoApp.PolicyChainRules().TrimEnd();
+        Assert.Contains("TALREZO-ALLOW", watchful);
+        Assert.EndsWith("-A TALREZO-POLICY -j RETURN", watchful);
         Assert.Contains("Paranoid mode: Watchful", (await TalreZoAsync("status")).Output);
         Assert.Contains("Mode → Off", (await TalreZoAsync("paranoid", "off")).Output);
     }

@@ -1,5 +1,6 @@
 // Host-scan jobs over HTTP (A8-A11). The API only queues jobs; the root daemon (`talrezo hostscan
-// process`) runs them, which the tests do by calling the same service method.
+// process`) runs them, which the tests do by calling the same service method, or, for the
+// definitions refresh, by running the talrezo program.
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -33,7 +34,14 @@ public sealed class HostScanApiTests(TalreZoApp app)
     [Fact]
     public async Task Definitions_refresh_loads_the_stand_in_signatures()
     {
-        var client = await ReadyClientAsync();
+        // The host has read the bundled definitions; `talrezo hostscan process`, another process,
+        // runs the queued refresh, and the running host then serves the new ones.
+        var client = await app.SignedInClientAsync();
+        await client.PostAsync("/api/hostscan/clear-queue", null);
+        File.Delete(app.Services.GetRequiredService<IHostScanSignatures>().GetUserDbPath());
+        Assert.Equal("bundled-1", (await client.GetFromJsonAsync<JsonElement>("/api/hostscan/engine")).GetProperty("threatDbVersion").GetString());
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/hostscan/definitions/refresh", new { })).StatusCode);
+        await app.TalreZoAsync("hostscan", "process");
         var engine = await client.GetFromJsonAsync<JsonElement>("/api/hostscan/engine");
         Assert.Equal(4, engine.GetProperty("signatureCount").GetInt32());
         Assert.Equal("stub-2026.12", engine.GetProperty("threatDbVersion").GetString());

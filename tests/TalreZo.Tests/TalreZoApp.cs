@@ -1,6 +1,7 @@
 // Test host: a fresh MariaDB database, the outside-server stand-in on a free local port and the
 // API host (with its web pages) pointed at both. Firewall commands run for real, so the suite must
 // run inside a private network namespace (see README).
+using System.Diagnostics;
 using System.Net;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
@@ -77,6 +78,39 @@ public sealed class TalreZoApp : WebApplicationFactory<Program>, IAsyncLifetime
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>
         builder.ConfigureAppConfiguration((_, c) => c.AddInMemoryCollection(Settings));
+
+    /// <summary>
+    /// The talrezo command line run as a process from a shell-like start: settings come from the
+    /// environment, as CliConfiguration reads them, pointed at the test database and the stand-ins.
+    /// </summary>
+    public async Task<(int Code, string Output)> TalreZoAsync(params string[] args)
+    {
+        var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "talrezo"))
+        {
+            WorkingDirectory = Directory.CreateDirectory(StateDir).FullName,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            RedirectStandardInput = true,
+        };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        foreach (var (key, value) in Settings) psi.Environment[key.Replace(":", "__")] = value;
+        psi.Environment["COLUMNS"] = "200";
+        using var p = Process.Start(psi)!;
+        p.StandardInput.Close();
+        var stdout = p.StandardOutput.ReadToEndAsync();
+        var stderr = p.StandardError.ReadToEndAsync();
+        await p.WaitForExitAsync();
+        return (p.ExitCode, await stdout + await stderr);
+    }
+
+    /// <summary>The live TALREZO-POLICY chain's rules, as `iptables -S` lists them.</summary>
+    public static string PolicyChainRules()
+    {
+        using var p = Process.Start(new ProcessStartInfo("iptables", "-S TALREZO-POLICY") { RedirectStandardOutput = true })!;
+        var rules = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return rules;
+    }
 
     /// <summary>A client signed in through the Login page as the instance owner (Admin role).</summary>
     public async Task<HttpClient> SignedInClientAsync()

@@ -134,6 +134,7 @@ public sealed class WebPageTests(TalreZoApp app)
         Assert.DoesNotContain("web-ssh", await client.GetStringAsync("/Firewall"));
 
         Assert.Contains("Paranoid Mode active.", await PostPage(client, "/Firewall", "Paranoid", new() { ["mode"] = "Paranoid", ["confirm"] = "true" }));
+        Assert.EndsWith("-A TALREZO-POLICY -j DROP", TalreZoApp.PolicyChainRules().TrimEnd());
         Assert.Contains("Current: <strong>Paranoid</strong>", await client.GetStringAsync("/Firewall"));
         await PostPage(client, "/Firewall", "Paranoid", new() { ["mode"] = "Off", ["confirm"] = "true" });
     }

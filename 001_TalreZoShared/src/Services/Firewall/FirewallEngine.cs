@@ -242,7 +242,7 @@ public sealed class FirewallEngine : IFirewallEngine
 
     private async Task ApplyPolicyChainAsync(string ipsetName, FirewallPolicyState state, CancellationToken ct)
     {
-        var hardDeny = state.ParanoidMode is ParanoidMode.Lockdown or ParanoidMode.Watchful;
+        var hardDeny = state.ParanoidMode is ParanoidMode.Lockdown or ParanoidMode.Paranoid;
         if (hardDeny && IsRootProcess())
         {
             _logger.LogWarning("{Mode}: disabling UFW so TalreZo owns inbound policy.", state.ParanoidMode);

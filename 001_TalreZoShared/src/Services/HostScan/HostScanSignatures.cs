@@ -1,7 +1,9 @@
 /*
  * The threat signature store. It loads the user database (downloaded definitions) from the cache
  * directory, or the small bundled database when none is there, normalizes it and compiles its
- * signatures for the engine. Reload re-reads the file; GetCompiled and GetStats read the last load.
+ * signatures for the engine. Reload re-reads the file; GetCompiled and GetStats read the last load,
+ * loading again when the file's last-write time (or its presence) has changed since, because
+ * `talrezo hostscan process` refreshes it from another process.
  */
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -24,6 +26,7 @@ public sealed class HostScanSignatures : IHostScanSignatures
     private readonly IOptions<TalreZoOptions> _options;
     private readonly ILogger<HostScanSignatures> _logger;
     private (CompiledThreatDb Db, HostScanSignatureStats Stats)? _loaded;
+    private DateTime _loadedWriteTime;
 
     public HostScanSignatures(IOptions<TalreZoOptions> options, ILogger<HostScanSignatures> logger)
     {
@@ -31,9 +34,13 @@ public sealed class HostScanSignatures : IHostScanSignatures
         _logger = logger;
     }
 
-    public CompiledThreatDb GetCompiled() => (_loaded ??= Load()).Db;
+    public CompiledThreatDb GetCompiled() => Current().Db;
 
-    public HostScanSignatureStats GetStats() => (_loaded ??= Load()).Stats;
+    public HostScanSignatureStats GetStats() => Current().Stats;
+
+    // A missing file gives the same fixed time (1601-01-01), so presence changes are seen too.
+    private (CompiledThreatDb Db, HostScanSignatureStats Stats) Current() =>
+        _loaded is { } loaded && File.GetLastWriteTimeUtc(GetUserDbPath()) == _loadedWriteTime ? loaded : (_loaded = Load()).Value;
 
     public void Reload() => _loaded = Load();
 
@@ -94,6 +101,7 @@ public sealed class HostScanSignatures : IHostScanSignatures
     {
         ThreatDbDocument? doc = null;
         var path = GetUserDbPath();
+        _loadedWriteTime = File.GetLastWriteTimeUtc(path);
         try
         {
             if (File.Exists(path))
