@@ -224,13 +224,13 @@ CREATE TABLE IF NOT EXISTS talrezo_traffic_events (
     /// </summary>
     public static string? ReadStoredSetting(IConfiguration configuration, string key)
     {
-        var cs = configuration.GetConnectionString("TalreZo") ?? configuration["TalreZo:ConnectionString"];
         try
         {
-            var options = new DbContextOptionsBuilder<TalreZoDbContext>()
-                .UseMySql(cs, new MySqlServerVersion(new Version(8, 0, 36))).Options;
-            using var db = new TalreZoDbContext(options);
-            return new SettingsService(db).GetAsync(key).GetAwaiter().GetResult();
+            // The same registrations as the host's, so the connection string and context options
+            // are resolved in one place.
+            using var sp = new ServiceCollection().AddTalreZoCore(configuration).BuildServiceProvider();
+            using var scope = sp.CreateScope();
+            return scope.ServiceProvider.GetRequiredService<ISettingsService>().GetAsync(key).GetAwaiter().GetResult();
         }
         catch (Exception)
         {
