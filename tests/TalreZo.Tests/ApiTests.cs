@@ -37,10 +37,17 @@ public sealed class ApiTests(TalreZoApp app)
         Assert.Contains(look.EnumerateArray(), e => e.GetProperty("ipAddress").GetString() == "203.0.113.77");
         var list = await client.GetStringAsync("/api/ip/list?q=brute");
         Assert.Contains("203.0.113.77", list);
+        // Integrate mode over nftables: the table's own set holds the block.
+        Assert.Contains("203.0.113.77", TalreZoApp.FirewallListing("nft", "list set inet talrezo block4"));
 
         var remove = await client.DeleteAsync("/api/ip/remove?ip=203.0.113.77");
         Assert.Equal(HttpStatusCode.OK, remove.StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync("/api/ip/remove?ip=203.0.113.77")).StatusCode);
+        Assert.DoesNotContain("203.0.113.77", TalreZoApp.FirewallListing("nft", "list set inet talrezo block4"));
+
+        await client.PostAsJsonAsync("/api/ip/add", new { ip = "2001:db8:77::1", comment = "v6 scan", status = "Blocked" });
+        Assert.Contains("--match-set talrezo_block6 src -j DROP", TalreZoApp.FirewallListing("ip6tables", "-S INPUT"));
+        await client.DeleteAsync("/api/ip/remove?ip=2001:db8:77::1");
     }
 
     [Fact]
@@ -84,14 +91,21 @@ public sealed class ApiTests(TalreZoApp app)
     {
         var client = await app.SignedInClientAsync();
         app.Stub.Blocklist["192.0.2.44"] = new Stubs.CentralItem("192.0.2.44", "deny", "central intel", DateTime.UtcNow, "node-x", "central");
+        // Two spellings of one address in the central list, and a bare number (a timestamp) in a feed.
+        app.Stub.Blocklist["::ffff:192.0.2.45"] = new Stubs.CentralItem("::ffff:192.0.2.45", "deny", "mapped", DateTime.UtcNow, "node-x", "central");
+        app.Stub.Blocklist["192.0.2.45"] = new Stubs.CentralItem("192.0.2.45", "deny", "plain", DateTime.UtcNow, "node-x", "central");
+        app.Stub.Feeds["ci-badguys.txt"] += "# updated 1766620800\n";
 
         var pub = await (await client.PostAsync("/api/admin/sync/public", null)).Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(pub.GetProperty("synced").GetInt32() >= 6);
         var central = await (await client.PostAsync("/api/admin/sync/central", null)).Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(central.GetProperty("synced").GetInt32() >= 1);
 
-        Assert.Contains("192.0.2.44", await client.GetStringAsync("/api/ip/list?source=CentralBlocklist&pageSize=100"));
-        Assert.Contains("203.0.113.10", await client.GetStringAsync("/api/ip/list?source=PublicBlocklist&pageSize=100"));
+        var centralList = await client.GetStringAsync("/api/ip/list?source=CentralBlocklist&pageSize=100");
+        Assert.Contains("192.0.2.44", centralList);
+        Assert.Contains("192.0.2.45", centralList);
+        Assert.Equal("[]", await client.GetStringAsync("/api/ip/lookup?q=105.76.126.128"));
+        Assert.Contains("203.0.113.10", await client.GetStringAsync("/api/ip/list?source=PublicBlocklist&q=203.0.113.10"));
         var status = await client.GetFromJsonAsync<JsonElement>("/api/admin/sync-status");
         Assert.Equal(JsonValueKind.String, status.GetProperty("lastCentralSyncUtc").ValueKind);
         Assert.Equal(JsonValueKind.String, status.GetProperty("lastPublicSyncUtc").ValueKind);

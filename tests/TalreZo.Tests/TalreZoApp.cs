@@ -104,9 +104,12 @@ public sealed class TalreZoApp : WebApplicationFactory<Program>, IAsyncLifetime
     }
 
     /// <summary>The live TALREZO-POLICY chain's rules, as `iptables -S` lists them.</summary>
-    public static string PolicyChainRules()
+    public static string PolicyChainRules() => FirewallListing("iptables", "-S TALREZO-POLICY");
+
+    /// <summary>What a firewall tool (iptables, ip6tables, nft) lists in the test's network namespace.</summary>
+    public static string FirewallListing(string tool, string args)
     {
-        using var p = Process.Start(new ProcessStartInfo("iptables", "-S TALREZO-POLICY") { RedirectStandardOutput = true })!;
+        using var p = Process.Start(new ProcessStartInfo(tool, args) { RedirectStandardOutput = true })!;
         var rules = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
         return rules;

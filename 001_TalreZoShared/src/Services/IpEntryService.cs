@@ -192,7 +192,7 @@ public sealed class IpEntryService : IIpEntryService
             q = q.Where(x => x.IpAddress.Contains(like) || (x.Comment != null && x.Comment.Contains(like)));
 
         var total = await q.CountAsync(ct);
-        var rows = await q.OrderByDescending(x => x.UpdatedAt)
+        var rows = await q.OrderByDescending(x => x.UpdatedAt).ThenByDescending(x => x.Id)
             .Skip((page - 1) * pageSize).Take(pageSize).ToListAsync(ct);
 
         return new PagedResult<IpEntryDto>(rows.Select(ToDto).ToList(), page, pageSize, total);
@@ -317,9 +317,9 @@ public sealed class IpEntryService : IIpEntryService
     }
 
     /// <summary>
-    /// Unlike the public import, each item costs its own query, and all changes are flushed by one
-    /// SaveChangesAsync at the end. A cancellation or exception partway through therefore saves
-    /// nothing from this call.
+    /// Unlike the public import, each item not yet tracked costs its own query, and all changes are
+    /// flushed by one SaveChangesAsync at the end. A cancellation or exception partway through
+    /// therefore saves nothing from this call.
     /// </summary>
     public async Task UpsertCentralManyAsync(IEnumerable<CentralIpItem> items, CancellationToken ct = default)
     {
@@ -330,7 +330,9 @@ public sealed class IpEntryService : IIpEntryService
             if (_protectedIps.IsProtected(normalized, out _))
                 continue;
 
-            var existing = await _db.IpEntries.FirstOrDefaultAsync(x => x.IpAddress == normalized, ct);
+            // A row added earlier in this call is not in the database yet, so the tracker is asked first.
+            var existing = _db.IpEntries.Local.FirstOrDefault(x => x.IpAddress == normalized)
+                ?? await _db.IpEntries.FirstOrDefaultAsync(x => x.IpAddress == normalized, ct);
             if (existing is not null)
             {
                 // Never downgrade a whitelist or flip an admin Override.

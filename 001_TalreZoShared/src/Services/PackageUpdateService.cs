@@ -314,8 +314,11 @@ public sealed class PackageUpdateService : IPackageUpdateService
             try
             {
                 // FileShare.None makes this open fail with IOException while another process holds
-                // the stream, so the open stream serves as the lock.
-                return new FileStream(LockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                // the stream, so the open stream serves as the lock. Its write time is set at once, so
+                // a held lock without a pid file never looks stale.
+                var stream = new FileStream(LockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                File.SetLastWriteTimeUtc(LockPath, DateTime.UtcNow);
+                return stream;
             }
             catch (IOException) when (attempt == 0 && TryClearStaleLock())
             {

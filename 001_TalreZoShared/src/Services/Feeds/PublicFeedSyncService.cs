@@ -4,8 +4,8 @@
  * sums their counts, while SyncFeedAsync runs one feed chosen by key. Each feed method fetches
  * through the shared HttpClient, parses the response with a feed-specific parser and then calls
  * UpsertPublicManyAsync. A feed that is disabled, lacks a URL or key, or fails returns 0 after
- * logging, so it does not stop the feeds after it. Only the full run records a completion time in
- * settings.
+ * logging, so it does not stop the feeds after it; a cancelled run is passed on to the caller. Only
+ * the full run records a completion time in settings.
  */
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -26,11 +26,12 @@ public sealed class PublicFeedSyncService : IPublicFeedSyncService
     private readonly ILogger<PublicFeedSyncService> _logger;
 
     /// <summary>
-    /// Loose candidate finder that matches a dotted quad or any run of hex digits and colons;
-    /// callers validate every match afterwards, so the pattern does not need to be exact.
+    /// Loose candidate finder that matches a dotted quad or a run of hex digits and colons that
+    /// holds a colon, so bare numbers such as scores or years are no candidates; callers validate
+    /// every match afterwards, so the pattern does not need to be exact.
     /// </summary>
     private static readonly Regex IpLine = new(
-        @"\b((?:\d{1,3}\.){3}\d{1,3}|[0-9a-fA-F:]+)\b",
+        @"\b((?:\d{1,3}\.){3}\d{1,3}|[0-9a-fA-F]*:[0-9a-fA-F:]+)\b",
         RegexOptions.Compiled);
 
     public PublicFeedSyncService(
@@ -124,7 +125,7 @@ public sealed class PublicFeedSyncService : IPublicFeedSyncService
             _logger.LogInformation("Synced {Count} IPs from {Feed}", found.Count, name);
             return found.Count;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Public feed sync failed for {Feed}", name);
             return 0;
@@ -151,16 +152,16 @@ public sealed class PublicFeedSyncService : IPublicFeedSyncService
             resp.EnsureSuccessStatusCode();
             var text = await resp.Content.ReadAsStringAsync(ct);
             // The JSON body is not deserialized; the candidate regex runs over the raw text and
-            // only tokens that IPAddress.TryParse accepts are kept.
+            // only routable addresses that InputSanitizer accepts are kept.
             var found = IpLine.Matches(text)
                 .Select(m => m.Value)
-                .Where(v => System.Net.IPAddress.TryParse(v, out _))
+                .Where(v => InputSanitizer.TryNormalizeIp(v, out var n, out _, out _) && !InputSanitizer.IsNonRoutable(n))
                 .Distinct()
                 .ToList();
             await _ipEntries.UpsertPublicManyAsync(found, "AbuseIPDB", ct);
             return found.Count;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "AbuseIPDB sync failed");
             return 0;

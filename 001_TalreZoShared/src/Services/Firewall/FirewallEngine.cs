@@ -73,7 +73,7 @@ public sealed class FirewallEngine : IFirewallEngine
 
         var mode = ParseMode(_options.Value.Firewall.Mode);
         if (state.ParanoidMode == ParanoidMode.Off && mode == FirewallMode.Integrate)
-            await ApplyIntegrateAsync(name, ct);
+            await ApplyIntegrateAsync(name, state.BlockedIps, ct);
         else if (state.ParanoidMode == ParanoidMode.Off && mode == FirewallMode.Sole)
             await ApplySoleAsync(name, ct);
 
@@ -105,7 +105,8 @@ public sealed class FirewallEngine : IFirewallEngine
         await RunAsync("iptables", new[] { "-F", "TALREZO" }, ct);
         await RunAsync("iptables", new[] { "-X", "TALREZO" }, ct);
         await RunAsync("iptables", new[] { "-D", "INPUT", "-m", "set", "--match-set", name, "src", "-j", "DROP" }, ct);
-        await RunAsync("iptables", new[] { "-D", "INPUT", "-m", "set", "--match-set", name + "6", "src", "-j", "DROP" }, ct);
+        await RunAsync("ip6tables", new[] { "-D", "INPUT", "-m", "set", "--match-set", name + "6", "src", "-j", "DROP" }, ct);
+        await RunAsync("nft", new[] { "delete", "table", "inet", "talrezo" }, ct);
         await RunAsync("ipset", new[] { "flush", name }, ct);
         await RunAsync("ipset", new[] { "flush", name + "6" }, ct);
         await RemoveMarkedBlockAsync(_options.Value.Firewall.UfwBeforeRulesPath, ct);
@@ -231,6 +232,8 @@ public sealed class FirewallEngine : IFirewallEngine
         await RunAsync("ipset", new[] { "flush", name }, ct);
         await RunAsync("ipset", new[] { "flush", name + "6" }, ct);
         await RemoveMarkedBlockAsync(_options.Value.Firewall.UfwBeforeRulesPath, ct);
+        await RunAsync("ip6tables", new[] { "-D", "INPUT", "-m", "set", "--match-set", name + "6", "src", "-j", "DROP" }, ct);
+        await RunAsync("nft", new[] { "delete", "table", "inet", "talrezo" }, ct);
 
         await RunAsync("iptables", new[] { "-D", "INPUT", "-j", PolicyChain }, ct);
         await RunAsync("iptables", new[] { "-F", PolicyChain }, ct);
@@ -257,7 +260,10 @@ public sealed class FirewallEngine : IFirewallEngine
 
         await AppendRateLimitedLogAsync(PolicyChain, new[] { "-m", "set", "--match-set", ipsetName, "src" }, "TALREZO-DROP ", ct);
         await RunAsync("iptables", new[] { "-A", PolicyChain, "-m", "set", "--match-set", ipsetName, "src", "-j", "DROP" }, ct);
-        await RunAsync("iptables", new[] { "-A", PolicyChain, "-m", "set", "--match-set", ipsetName + "6", "src", "-j", "DROP" }, ct);
+        // The inet6 set only matches in ip6tables, which has no policy chain: its DROP stands in INPUT.
+        var (v6Check, _, _) = await RunAsync("ip6tables", new[] { "-C", "INPUT", "-m", "set", "--match-set", ipsetName + "6", "src", "-j", "DROP" }, ct);
+        if (v6Check != 0)
+            await RunAsync("ip6tables", new[] { "-I", "INPUT", "1", "-m", "set", "--match-set", ipsetName + "6", "src", "-j", "DROP" }, ct);
 
         if (state.ParanoidMode == ParanoidMode.Watchful)
         {
@@ -437,7 +443,7 @@ public sealed class FirewallEngine : IFirewallEngine
         }
     }
 
-    private async Task ApplyIntegrateAsync(string ipsetName, CancellationToken ct)
+    private async Task ApplyIntegrateAsync(string ipsetName, IReadOnlyList<string> blockedIps, CancellationToken ct)
     {
         var backend = await DetectBackendAsync(ct);
         if (backend is "ufw" or "iptables")
@@ -451,14 +457,20 @@ public sealed class FirewallEngine : IFirewallEngine
         }
         else if (backend == "nftables")
         {
-            var rules = "table inet talrezo {\n" +
+            // nft cannot match an ipset, so the table carries its own copy of the IPv4 blocks; it is
+            // deleted first, so each load replaces the last one instead of adding to it.
+            var v4 = blockedIps.Select(ip => InputSanitizer.TryNormalizeIp(ip, out var n, out _, out _) ? n : "")
+                .Where(n => n.Length > 0 && !n.Contains(':')).Distinct().ToList();
+            var rules = "table inet talrezo\ndelete table inet talrezo\n" +
+                        "table inet talrezo {\n" +
                         "  set block4 {\n" +
                         "    type ipv4_addr\n" +
                         "    flags interval\n" +
+                        (v4.Count > 0 ? $"    elements = {{ {string.Join(", ", v4)} }}\n" : "") +
                         "  }\n" +
                         $"  chain input {{\n" +
                         $"    type filter hook input priority -10; policy accept;\n" +
-                        $"    ip saddr @{ipsetName} drop\n" +
+                        $"    ip saddr @block4 drop\n" +
                         "  }\n}\n";
             var includePath = _options.Value.Firewall.NftIncludePath;
             try
