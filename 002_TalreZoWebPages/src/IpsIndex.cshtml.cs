@@ -75,19 +75,28 @@ public sealed class IpsIndexModel : PageModel
 
     public async Task<IActionResult> OnGetExportAsync(CancellationToken ct)
     {
-        var result = await _ips.ListAsync(
-            new IpListQuery
-            {
-                Page = 1,
-                PageSize = 200,
-                Q = Q,
-                Status = Status,
-                Source = Source
-            },
-            ct);
+        // ListAsync serves at most 200 rows a page, so the pages are read until the filtered total is
+        // covered.
+        var items = new List<IpEntryDto>();
+        for (var page = 1; ; page++)
+        {
+            var result = await _ips.ListAsync(
+                new IpListQuery
+                {
+                    Page = page,
+                    PageSize = 200,
+                    Q = Q,
+                    Status = Status,
+                    Source = Source
+                },
+                ct);
+            items.AddRange(result.Items);
+            if (result.Items.Count == 0 || items.Count >= result.Total)
+                break;
+        }
         // Only Comment is quoted, with embedded quotes doubled: a comment of say "hi" becomes "say
         // ""hi""", and a null comment becomes an empty quoted field.
-        var lines = result.Items.Select(i => $"{i.IpAddress},{i.Status},{i.Source},\"{(i.Comment ?? "").Replace("\"", "\"\"")}\"");
+        var lines = items.Select(i => $"{i.IpAddress},{i.Status},{i.Source},\"{(i.Comment ?? "").Replace("\"", "\"\"")}\"");
         var csv = "IpAddress,Status,Source,Comment\n" + string.Join('\n', lines);
         // Encoded as UTF-8 without a byte-order mark and sent as a download named talrezo-ips.csv.
         return File(System.Text.Encoding.UTF8.GetBytes(csv), "text/csv", "talrezo-ips.csv");

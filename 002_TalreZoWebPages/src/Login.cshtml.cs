@@ -301,6 +301,7 @@ public sealed class LoginModel : PageModel
         if (string.IsNullOrWhiteSpace(ticket))
         {
             Error = "MFA session expired. Sign in again.";
+            ModelState.Remove(nameof(Step));
             Step = "credentials";
             return Page();
         }
@@ -339,6 +340,7 @@ public sealed class LoginModel : PageModel
         if (string.IsNullOrWhiteSpace(ticket))
         {
             Error = "MFA enrollment session expired. Sign in again.";
+            ModelState.Remove(nameof(Step));
             Step = "credentials";
             return Page();
         }
@@ -398,6 +400,7 @@ public sealed class LoginModel : PageModel
                 result.Email ?? result.UserName ?? result.UserId,
                 clientIp);
             Error = "Not authorized for this instance.";
+            ModelState.Remove(nameof(Step));
             Step = "credentials";
             return Page();
         }

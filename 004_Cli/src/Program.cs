@@ -215,7 +215,7 @@ static Command BuildLookCommand(ServiceProvider sp)
         var table = new Table()
             .AddColumns("IP", "Status", "Source", "Comment");
         foreach (var row in rows)
-            table.AddRow(row.IpAddress, row.Status, row.Source, row.Comment ?? "");
+            table.AddRow(row.IpAddress, row.Status, row.Source, Markup.Escape(row.Comment ?? ""));
         AnsiConsole.Write(table);
     }, query);
     return cmd;

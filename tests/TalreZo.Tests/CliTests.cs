@@ -36,8 +36,8 @@ public sealed class CliTests(TalreZoApp app)
     [Fact]
     public async Task Add_look_and_remove_a_local_block()
     {
-        Assert.Contains("Added 203.0.113.61", (await TalreZoAsync("add", "203.0.113.61:deny:ssh brute")).Output);
-        Assert.Contains("ssh brute", (await TalreZoAsync("look", "203.0.113.61")).Output);
+        Assert.Contains("Added 203.0.113.61", (await TalreZoAsync("add", "203.0.113.61:deny:[ssh] brute")).Output);
+        Assert.Contains("[ssh] brute", (await TalreZoAsync("look", "203.0.113.61")).Output);
         Assert.Contains("Removed 203.0.113.61", (await TalreZoAsync("remove", "203.0.113.61")).Output);
         Assert.Contains("Not found", (await TalreZoAsync("remove", "203.0.113.61")).Output);
     }

@@ -171,6 +171,12 @@ public sealed class WebPageTests(TalreZoApp app)
 
         await TalreZoApp.PostFormAsync(client, "/IpsIndex", new() { ["ip"] = "203.0.113.140" }, "Remove");
         Assert.DoesNotContain("203.0.113.140", await client.GetStringAsync("/IpsIndex?handler=Export&Q=203.0.113.140"));
+
+        // An export holds the whole filtered list, past ListAsync's 200-row page.
+        app.Stub.Feeds["ci-badguys.txt"] += string.Concat(Enumerable.Range(0, 210).Select(i => $"198.18.{i / 200}.{i % 200 + 1}\n"));
+        await client.PostAsync("/api/admin/sync/public", null);
+        var all = await client.GetStringAsync("/IpsIndex?handler=Export&Source=PublicBlocklist");
+        Assert.All(Enumerable.Range(0, 210), i => Assert.Contains($"198.18.{i / 200}.{i % 200 + 1},", all));
     }
 
     [Fact]
