@@ -151,11 +151,9 @@ public sealed class PublicFeedSyncService : IPublicFeedSyncService
             using var resp = await _http.SendAsync(req, ct);
             resp.EnsureSuccessStatusCode();
             var text = await resp.Content.ReadAsStringAsync(ct);
-            // The JSON body is not deserialized; the candidate regex runs over the raw text and
-            // only routable addresses that InputSanitizer accepts are kept.
-            var found = IpLine.Matches(text)
-                .Select(m => m.Value)
-                .Where(v => InputSanitizer.TryNormalizeIp(v, out var n, out _, out _) && !InputSanitizer.IsNonRoutable(n))
+            // The JSON body is not deserialized; ParseGeneric runs the candidate regex over the raw
+            // text and keeps only routable addresses that InputSanitizer accepts.
+            var found = ParseGeneric(text)
                 .Distinct()
                 .ToList();
             await _ipEntries.UpsertPublicManyAsync(found, "AbuseIPDB", ct);
