@@ -26,7 +26,7 @@ public sealed record DashboardKpisDto(
     int NewBlocksToday,
     int ThreatScore);
 
-/// <summary>Latido compacto para actualizar el dashboard sin recargar toda la vista.</summary>
+/// <summary>Compact heartbeat that refreshes the dashboard without reloading the whole view.</summary>
 public sealed record DashboardLiveDto(
     DateTime GeneratedAtUtc,
     DashboardKpisDto Kpis,

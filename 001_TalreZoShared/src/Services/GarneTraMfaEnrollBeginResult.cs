@@ -1,7 +1,7 @@
 namespace TalreZo.Shared.Services;
 
 /// <summary>
-/// 2FA 啟用流程第一步的回應：raw Base32 secret + otpauth:// URI + QR code data URI。
+/// Response to the first step of 2FA enrollment: raw Base32 secret + otpauth:// URI + QR code data URI.
 /// </summary>
 public sealed record GarneTraMfaEnrollBeginResult(
     bool    Success,

@@ -21,7 +21,7 @@ using TalreZo.Shared.Options;
 namespace TalreZo.Shared.Services;
 
 /// <summary>
-/// SecChain 운영 신호 송신 (/api/secchain/runtime/event).
+/// Sends SecChain runtime signals (/api/secchain/runtime/event).
 /// </summary>
 public sealed class SecChainRuntimeClient(
     HttpClient http,
@@ -85,7 +85,7 @@ public sealed class SecChainRuntimeClient(
         }
         else
         {
-            // detailJson이 유효한 JSON이면 그대로 임베드, 아니면 원문 문자열로 보존한다.
+            // Valid JSON in detailJson is embedded as is; anything else is kept as the raw string.
             try
             {
                 using var parsed = System.Text.Json.JsonDocument.Parse(detailJson);
