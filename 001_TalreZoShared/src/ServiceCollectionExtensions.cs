@@ -30,7 +30,7 @@ public static class ServiceCollectionExtensions
     /// </summary>
     public static IServiceCollection AddTalreZoCore(this IServiceCollection services, IConfiguration configuration)
     {
-        services.Configure<TalreZoOptions>(configuration.GetSection("TalreZo"));
+        services.Configure<TalreZoOptions>(configuration.GetSection(TalreZoOptions.SectionName));
         // PostConfigure runs after the section binding above. A connection string under
         // ConnectionStrings:TalreZo therefore overrides the bound value, with
         // TalreZo:ConnectionString as the fallback. If both are blank, the value bound from the
@@ -96,7 +96,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IHostScanQuarantine, HostScanQuarantine>();
         // This named client gets a 60-second timeout; the "PackageUpdateService" client above
         // keeps the default.
-        services.AddHttpClient("HostScanDefinitionSync", c => { c.Timeout = TimeSpan.FromSeconds(60); });
+        services.AddHttpClient(HostScanDefinitionSync.HttpClientName, c => { c.Timeout = TimeSpan.FromSeconds(60); });
         services.AddSingleton<IHostScanDefinitionSync, HostScanDefinitionSync>();
         services.AddSingleton<IHostScanService, HostScanService>();
 
@@ -211,10 +211,10 @@ CREATE TABLE IF NOT EXISTS talrezo_traffic_events (
                 ct);
         }
 
-        var paranoid = await settings.GetAsync("ParanoidMode", ct);
+        var paranoid = await settings.GetAsync(ParanoidModeService.SettingKey, ct);
         // When the setting is blank it defaults to the Off mode's name.
         if (string.IsNullOrWhiteSpace(paranoid))
-            await settings.SetAsync("ParanoidMode", TalreZo.Shared.Enums.ParanoidMode.Off.ToString(), ct);
+            await settings.SetAsync(ParanoidModeService.SettingKey, TalreZo.Shared.Enums.ParanoidMode.Off.ToString(), ct);
     }
 
     /// <summary>

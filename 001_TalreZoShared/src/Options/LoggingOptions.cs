@@ -1,6 +1,8 @@
 /*
  * Uses the same setting names and defaults that TalreZoFileLogging reads from configuration.
  */
+using TalreZo.Shared.Logging;
+
 namespace TalreZo.Shared.Options;
 
 public sealed class LoggingOptions
@@ -12,9 +14,9 @@ public sealed class LoggingOptions
     /// <summary>
     /// 10 × 1024 × 1024 = 10,485,760 bytes.
     /// </summary>
-    public long MaxFileBytes { get; set; } = 10L * 1024L * 1024L;
+    public long MaxFileBytes { get; set; } = TalreZoFileLogging.DefaultMaxFileBytes;
 
-    public int RetainedFileHours { get; set; } = 48;
+    public int RetainedFileHours { get; set; } = TalreZoFileLogging.DefaultRetainedFileHours;
 
-    public int RetainedFileCountLimit { get; set; } = 5;
+    public int RetainedFileCountLimit { get; set; } = TalreZoFileLogging.DefaultRetainedFileCountLimit;
 }

@@ -79,10 +79,10 @@ public static class AttackProjection
         // clamped to 1.35; a zero first entry or zero average leaves the factor at 1.0.
         if (series.Count >= 7)
         {
-            var sundayBucket = series[0];
-            if (average > 0 && sundayBucket > 0)
+            var tomorrowsWeekdayLastWeek = series[0];
+            if (average > 0 && tomorrowsWeekdayLastWeek > 0)
             {
-                var dowRatio = sundayBucket / average;
+                var dowRatio = tomorrowsWeekdayLastWeek / average;
                 dowFactor = Math.Clamp(dowRatio, 0.75, 1.35);
             }
         }

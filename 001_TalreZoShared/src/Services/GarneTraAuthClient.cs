@@ -146,7 +146,7 @@ public sealed class GarneTraAuthClient : IGarneTraAuthClient
             // carry a null key, URI or QR data.
             var sharedKey = root.TryGetProperty("sharedKey", out var sk) ? sk.GetString() : null;
             var uri = root.TryGetProperty("authenticatorUri", out var au) ? au.GetString() : null;
-            var qr = root.TryGetProperty("qrCodeDataUrl", out var qr2) ? qr2.GetString() : null;
+            var qr = root.TryGetProperty("qrCodeDataUrl", out var qrEl) ? qrEl.GetString() : null;
             return new GarneTraMfaEnrollBeginResult(true, message, sharedKey, uri, qr);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)

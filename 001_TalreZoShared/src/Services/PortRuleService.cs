@@ -307,7 +307,7 @@ public sealed class PortRuleService(
         if (!string.Equals(action, nameof(PortAction.Allow), StringComparison.OrdinalIgnoreCase))
             return;
 
-        var mode = await settings.GetAsync("ParanoidMode", ct).ConfigureAwait(false);
+        var mode = await settings.GetAsync(ParanoidModeService.SettingKey, ct).ConfigureAwait(false);
         if (!string.Equals(mode, "Lockdown", StringComparison.OrdinalIgnoreCase))
             return;
 
