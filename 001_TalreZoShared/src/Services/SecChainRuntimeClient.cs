@@ -88,12 +88,12 @@ public sealed class SecChainRuntimeClient(
             // Valid JSON in detailJson is embedded as is; anything else is kept as the raw string.
             try
             {
-                using var parsed = System.Text.Json.JsonDocument.Parse(detailJson);
+                using var parsed = JsonDocument.Parse(detailJson);
                 // Clone copies the root element so it stays usable after the using statement
                 // disposes the parsed document.
                 detail = parsed.RootElement.Clone();
             }
-            catch (System.Text.Json.JsonException)
+            catch (JsonException)
             {
                 detail = new { source = "talrezo-ip", comment, rawDetail = detailJson };
             }
