@@ -4,6 +4,7 @@
  * the entry through IIpEntryService, calls ApplyFromDatabaseAsync, then redirects back with the
  * same filters and page number.
  */
+using System.Text;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
@@ -99,6 +100,6 @@ public sealed class IpsIndexModel : PageModel
         var lines = items.Select(i => $"{i.IpAddress},{i.Status},{i.Source},\"{(i.Comment ?? "").Replace("\"", "\"\"")}\"");
         var csv = "IpAddress,Status,Source,Comment\n" + string.Join('\n', lines);
         // Encoded as UTF-8 without a byte-order mark and sent as a download named talrezo-ips.csv.
-        return File(System.Text.Encoding.UTF8.GetBytes(csv), "text/csv", "talrezo-ips.csv");
+        return File(Encoding.UTF8.GetBytes(csv), "text/csv", "talrezo-ips.csv");
     }
 }

@@ -68,7 +68,7 @@ public sealed class ReportModel : PageModel
             Ip = "";
             Comment = "";
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // Any exception message is shown on the page instead of producing an error response.
             Error = ex.Message;

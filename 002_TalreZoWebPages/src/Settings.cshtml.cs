@@ -1,5 +1,5 @@
 /*
- * Backs the settings page. OnGetAsync runs LoadAsync (Settings.2), fills the view properties from
+ * Backs the settings page. OnGetAsync runs LoadAsync (Settings.RuntimeState.cshtml.cs), fills the view properties from
  * the settings store, falling back to the configured TalreZoOptions, and adds the 50 newest audit
  * entries and the installed package version. Each POST handler does one action: binding the central account, checking for
  * updates, toggling Autopilot, switching firewall mode or syncing public feeds. It then sets
@@ -17,6 +17,7 @@ using TalreZo.Shared.Options;
 using TalreZo.Shared.Services;
 using TalreZo.Shared.Services.Feeds;
 using TalreZo.Shared.Services.Firewall;
+using TalreZo.Web.Services;
 
 namespace TalreZo.Web.Pages;
 
@@ -41,9 +42,9 @@ public sealed partial class SettingsModel : PageModel
         IGarneTraOwnerClient owners,
         IPackageUpdateService updates,
         IOptions<TalreZoOptions> options,
-        TalreZo.Web.Services.TalreZoControlClient client,
-        TalreZo.Web.Services.IpeirosReadinessService readiness,
-        TalreZo.Web.Services.TalreZoServiceLockReader serviceLock)
+        TalreZoControlClient client,
+        IpeirosReadinessService readiness,
+        TalreZoServiceLockReader serviceLock)
     {
         _client = client;
         _readiness = readiness;

@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
 
 namespace TalreZo.Web.Models;
 
@@ -32,10 +33,10 @@ public sealed class AdminSocialShareSettings
     /// Both length limits are checked through ModelState on post, and the page's maxlength of 64
     /// matches this limit.
     /// </summary>
-    [System.ComponentModel.DataAnnotations.StringLength(64)]
+    [StringLength(64)]
     public string SocialShareLabel { get; set; } = "Share";
 
-    [System.ComponentModel.DataAnnotations.StringLength(32)]
+    [StringLength(32)]
     public string SocialSharePlacement { get; set; } = Models.SocialSharePlacement.BeforeBody;
 }
 
