@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Authentication.Cookies;
 using Serilog;
 using TalreZo.Shared;
 using TalreZo.Shared.Logging;
+using TalreZo.Web.Services;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -36,15 +37,15 @@ builder.Services.AddTalreZoCore(builder.Configuration);
 builder.Services.AddControllers();
 // The web pages (002_TalreZoWebPages) are served by this host; their files sit under /src.
 builder.Services.AddRazorPages(o => o.RootDirectory = "/src");
-builder.Services.AddScoped<TalreZo.Web.Services.WebsiteSettingsService>();
-builder.Services.AddScoped<TalreZo.Web.Services.TalreZoControlClient>();
-builder.Services.AddScoped<TalreZo.Web.Services.IpeirosReadinessService>();
-builder.Services.AddSingleton<TalreZo.Web.Services.TalreZoServiceLockReader>();
+builder.Services.AddScoped<WebsiteSettingsService>();
+builder.Services.AddScoped<TalreZoControlClient>();
+builder.Services.AddScoped<IpeirosReadinessService>();
+builder.Services.AddSingleton<TalreZoServiceLockReader>();
 builder.Services.AddEndpointsApiExplorer();
 builder.Services.AddSwaggerGen();
 
 builder.Services
-    .AddAuthentication("Cookies")
+    .AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
     .AddCookie(options =>
     {
         options.LoginPath = "/Login";

@@ -13,6 +13,7 @@ using TalreZo.Shared.Options;
 using TalreZo.Shared.Services;
 using TalreZo.Shared.Services.Feeds;
 using TalreZo.Shared.Services.Firewall;
+using TalreZo.Web.Services;
 
 namespace TalreZo.Api.Controllers;
 
@@ -31,7 +32,7 @@ public sealed class AdminController(
     IFirewallApplyService firewallApply,
     IOptions<TalreZoOptions> options,
     IAuditService audit,
-    TalreZo.Web.Services.TalreZoControlClient control) : ControllerBase
+    TalreZoControlClient control) : ControllerBase
 {
     [HttpGet("sync-status")]
     public async Task<IActionResult> SyncStatus(CancellationToken ct) =>

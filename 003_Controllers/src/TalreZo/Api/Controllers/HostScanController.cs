@@ -101,7 +101,7 @@ public sealed class HostScanController : ControllerBase
         try
         {
             // A false from Remove means no matching entry, reported as 404 rather than 400.
-            if (!_ignore.Remove(path!))
+            if (!_ignore.Remove(path))
                 return NotFound(new HostScanActionResultDto(false, null, "Whitelist entry not found."));
             return Ok(new HostScanActionResultDto(true, Message: "Whitelist entry removed."));
         }
