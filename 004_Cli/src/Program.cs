@@ -16,6 +16,7 @@ using TalreZo.Shared;
 using TalreZo.Shared.Enums;
 using TalreZo.Shared.Services;
 using TalreZo.Shared.Services.Firewall;
+using TalreZo.Shared.Services.HostScan;
 
 return await MainAsync(args);
 
@@ -28,7 +29,7 @@ static async Task<int> MainAsync(string[] args)
     args = NormalizeArgv(args);
     // The stub commands carry names and descriptions but no handlers, so this tree only serves
     // help and version output; the port subtree is built with null handlers for the same reason.
-    if (!IsArgvLooksLikeCli(args))
+    if (!ArgvLooksLikeCli(args))
     {
         var root = new RootCommand("TalreZo — firewall IP blocking for GarraRioHosting");
         root.AddCommand(new Command("xloomostatus", "Show sync times, rule counts, daemon health"));
@@ -90,7 +91,7 @@ static async Task<int> MainAsync(string[] args)
 }
 
 /// <summary>True when any argument is a real subcommand (not -h/--help).</summary>
-static bool IsArgvLooksLikeCli(string[] raw)
+static bool ArgvLooksLikeCli(string[] raw)
 {
     if (raw.Length == 0)
         return false;
@@ -302,7 +303,7 @@ static Command BuildStatusCommand(ServiceProvider sp)
         var lastPublic = await settings.GetAsync("LastPublicSyncUtc") ?? "never";
         var autopilot = await settings.GetBoolAsync("Autopilot", true);
         var mode = await settings.GetAsync("FirewallMode") ?? "Integrate";
-        var paranoid = await settings.GetAsync("ParanoidMode") ?? "Off";
+        var paranoid = await settings.GetAsync(ParanoidModeService.SettingKey) ?? "Off";
         var emergencyPort = await settings.GetAsync("EmergencyPort") ?? "5088";
         // The backend comes from the firewall engine rather than from stored settings.
         var backend = await firewall.DetectBackendAsync();
@@ -464,7 +465,7 @@ static Command BuildHostScanCommand(ServiceProvider sp)
     cmd.AddOption(mode);
     cmd.SetHandler(async (string act, string mode) =>
     {
-        var hs = sp.GetRequiredService<TalreZo.Shared.Services.HostScan.IHostScanService>();
+        var hs = sp.GetRequiredService<IHostScanService>();
         // The action is trimmed and lower-cased, so " Start " matches start. "clear" is accepted
         // as an alias of clear-queue.
         switch (act.Trim().ToLowerInvariant())
@@ -563,7 +564,6 @@ static Command BuildHostScanCommand(ServiceProvider sp)
                 break;
         }
 
-        await Task.CompletedTask;
     }, action, mode);
     return cmd;
 }
@@ -573,10 +573,10 @@ static Command BuildHostScanCommand(ServiceProvider sp)
 static Command BuildPortHelpTree()
 {
     var port = new Command("xloomoport", "Allow/deny/list/remove firewall port rules");
-    port.AddCommand(BuildPortAllowDenyCommand("allow", "Allow", null!));
-    port.AddCommand(BuildPortAllowDenyCommand("deny", "Deny", null!));
+    port.AddCommand(BuildPortAllowDenyCommand("allow", "Allow", null));
+    port.AddCommand(BuildPortAllowDenyCommand("deny", "Deny", null));
     port.AddCommand(new Command("list", "List port rules"));
-    port.AddCommand(BuildPortRemoveCommand(null!));
+    port.AddCommand(BuildPortRemoveCommand(null));
     return port;
 }
 

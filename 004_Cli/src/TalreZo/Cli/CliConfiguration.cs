@@ -9,6 +9,7 @@ namespace TalreZo.Cli;
 
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.FileProviders;
+using Spectre.Console;
 
 internal static class CliConfiguration
 {
@@ -60,7 +61,7 @@ internal static class CliConfiguration
         {
             if (!optional)
             {
-                Spectre.Console.AnsiConsole.MarkupLine($"[red]Missing config:[/] {Spectre.Console.Markup.Escape(path)}");
+                AnsiConsole.MarkupLine($"[red]Missing config:[/] {Markup.Escape(path)}");
                 Environment.Exit(1);
             }
             return;
@@ -74,7 +75,7 @@ internal static class CliConfiguration
         {
             if (!optional)
             {
-                Spectre.Console.AnsiConsole.MarkupLine($"[red]Cannot read config:[/] {Spectre.Console.Markup.Escape(path)} (permission denied)");
+                AnsiConsole.MarkupLine($"[red]Cannot read config:[/] {Markup.Escape(path)} (permission denied)");
                 Environment.Exit(1);
             }
             return;
@@ -83,7 +84,7 @@ internal static class CliConfiguration
         {
             if (!optional)
             {
-                Spectre.Console.AnsiConsole.MarkupLine($"[red]Cannot read config:[/] {Spectre.Console.Markup.Escape(path)} (permission denied)");
+                AnsiConsole.MarkupLine($"[red]Cannot read config:[/] {Markup.Escape(path)} (permission denied)");
                 Environment.Exit(1);
             }
             return;
@@ -118,21 +119,21 @@ internal static class CliConfiguration
     /// </summary>
     private static void PrintConfigPermissionDeniedAndExit()
     {
-        Spectre.Console.AnsiConsole.MarkupLine(
-            $"[red]Cannot read[/] [bold]{Spectre.Console.Markup.Escape(SystemConfigPath)}[/] — permission denied.");
-        Spectre.Console.AnsiConsole.WriteLine();
-        Spectre.Console.AnsiConsole.MarkupLine(
+        AnsiConsole.MarkupLine(
+            $"[red]Cannot read[/] [bold]{Markup.Escape(SystemConfigPath)}[/] — permission denied.");
+        AnsiConsole.WriteLine();
+        AnsiConsole.MarkupLine(
             "That file is mode [bold]640[/] and holds DB/API secrets. Your user must be in the [bold]talrezo[/] group (or use sudo).");
-        Spectre.Console.AnsiConsole.WriteLine();
-        Spectre.Console.AnsiConsole.MarkupLine("Fix (once):");
-        Spectre.Console.AnsiConsole.MarkupLine("  [grey]sudo groupadd --system talrezo 2>/dev/null || true[/]");
-        Spectre.Console.AnsiConsole.MarkupLine("  [grey]sudo usermod -aG talrezo www-data[/]");
-        Spectre.Console.AnsiConsole.MarkupLine("  [grey]sudo usermod -aG talrezo \"$USER\"[/]");
-        Spectre.Console.AnsiConsole.MarkupLine("  [grey]sudo chgrp talrezo /etc/talrezo/appsettings.json[/]");
-        Spectre.Console.AnsiConsole.MarkupLine("  [grey]sudo chmod 640 /etc/talrezo/appsettings.json[/]");
-        Spectre.Console.AnsiConsole.MarkupLine("  [grey]newgrp talrezo   # or log out/in[/]");
-        Spectre.Console.AnsiConsole.WriteLine();
-        Spectre.Console.AnsiConsole.MarkupLine(
+        AnsiConsole.WriteLine();
+        AnsiConsole.MarkupLine("Fix (once):");
+        AnsiConsole.MarkupLine("  [grey]sudo groupadd --system talrezo 2>/dev/null || true[/]");
+        AnsiConsole.MarkupLine("  [grey]sudo usermod -aG talrezo www-data[/]");
+        AnsiConsole.MarkupLine("  [grey]sudo usermod -aG talrezo \"$USER\"[/]");
+        AnsiConsole.MarkupLine("  [grey]sudo chgrp talrezo /etc/talrezo/appsettings.json[/]");
+        AnsiConsole.MarkupLine("  [grey]sudo chmod 640 /etc/talrezo/appsettings.json[/]");
+        AnsiConsole.MarkupLine("  [grey]newgrp talrezo   # or log out/in[/]");
+        AnsiConsole.WriteLine();
+        AnsiConsole.MarkupLine(
             "Until then: [bold]sudo talrezo xloomostatus[/] (or [bold]sg talrezo -c 'talrezo xloomostatus'[/] after the group exists).");
         Environment.Exit(1);
     }

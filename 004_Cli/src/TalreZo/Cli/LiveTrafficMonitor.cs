@@ -223,14 +223,7 @@ internal static class LiveTrafficMonitor
 		// the first occurrence, which is the live entry because it comes first. The result is
 		// ordered newest first and capped at feedRows.
 		var events = recentAttacks is not null && recentAttacks.Count > 0
-			? recentAttacks.Select(a => new TrafficEventDto(
-					a.Id,
-					a.SourceIp,
-					a.DestPort,
-					a.Protocol,
-					a.Action,
-					a.TimestampUtc,
-					a.HitCount))
+			? recentAttacks
 				.Concat(snapshot.Recent.Where(r => r.Action != "Blocked"))
 				.GroupBy(x => x.Id)
 				.Select(g => g.First())
