@@ -2,8 +2,6 @@
  * Holds the settings for talking to the central API: its base address, a key, an optional owner
  * identity and how many minutes pass between polls.
  */
-using System.ComponentModel.DataAnnotations;
-
 namespace TalreZo.Shared.Options;
 
 /// <summary>

@@ -4,8 +4,6 @@
  * emergency port, the backup directory and drop logging with its rate limits. Property
  * initialisers supply every default.
  */
-using System.ComponentModel.DataAnnotations;
-
 namespace TalreZo.Shared.Options;
 
 public sealed class FirewallOptions

@@ -3,8 +3,6 @@
  * one FeedSourceOptions per source with its own flag, interval and, for list downloads, a URL. The
  * three feeds given no URL here are off by default. The four that do have a URL are on.
  */
-using System.ComponentModel.DataAnnotations;
-
 namespace TalreZo.Shared.Options;
 
 public sealed class PublicFeedsOptions

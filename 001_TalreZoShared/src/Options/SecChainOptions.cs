@@ -2,8 +2,6 @@
  * Holds the settings for sealing evidence records: a switch that is on by default, the site and
  * deploy evidence identifiers, and the key pair used for HMAC signing.
  */
-using System.ComponentModel.DataAnnotations;
-
 namespace TalreZo.Shared.Options;
 
 /// <summary>Options for SECCHAIN evidence logging (seal of evidence) in the manager.</summary>
