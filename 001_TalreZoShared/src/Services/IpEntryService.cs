@@ -64,7 +64,7 @@ public sealed class IpEntryService : IIpEntryService
             throw new ArgumentException(
                 $"Protected infrastructure ({protectedLabel ?? "known provider"}) cannot be blocked.");
 
-        // P1-1: If the IP is currently Whitelisted, the user reporting it
+        // If the IP is currently Whitelisted, the user reporting it
         // gets a clear error instead of a silent "success".
         var existing = await _db.IpEntries.AsNoTracking().FirstOrDefaultAsync(x => x.IpAddress == normalized, ct);
         // AsNoTracking is enough here because the row is only inspected; UpsertAsync reloads it
@@ -150,7 +150,7 @@ public sealed class IpEntryService : IIpEntryService
         if (!InputSanitizer.TryNormalizeIp(ip, out var normalized, out var bytes, out var err))
             throw new ArgumentException(err);
 
-        // P0-3: protected ranges are non-negotiable. Trying to blacklist
+        // Protected ranges are non-negotiable. Trying to blacklist
         // Cloudflare/Fastly/Google/... would silently disable proxied
         // traffic for every site TalreZo guards. Whitelisting is
         // unaffected — protected ranges are supposed to be safe after all.
@@ -185,7 +185,7 @@ public sealed class IpEntryService : IIpEntryService
         if (query.FromUtc is not null) q = q.Where(x => x.CreatedAt >= query.FromUtc);
         if (query.ToUtc is not null) q = q.Where(x => x.CreatedAt <= query.ToUtc);
 
-        // P2-3: SanitizeLikeQuery drops LIKE metacharacters and oversized
+        // SanitizeLikeQuery drops LIKE metacharacters and oversized
         // inputs so a search can't trigger runaway wildcard scans.
         var like = InputSanitizer.SanitizeLikeQuery(query.Q);
         if (!string.IsNullOrEmpty(like))
@@ -227,7 +227,7 @@ public sealed class IpEntryService : IIpEntryService
             .Where(x => x.Status == IpStatus.Blocked && (x.Expiry == null || x.Expiry > now))
             .Select(x => x.IpAddress)
             .ToListAsync(ct);
-        // P0-3: filter out any protected-range entries that somehow slipped
+        // Filter out any protected-range entries that somehow slipped
         // through (data migrated in, an old import ahead of the rule being
         // added, etc.).
         return ips.Where(ip => !_protectedIps.IsProtected(ip, out _)).ToList();
@@ -258,7 +258,7 @@ public sealed class IpEntryService : IIpEntryService
             normalized.Add(n);
         }
 
-        // P1-2: bulk-import path. One IN-clause load per batch, apply
+        // Bulk-import path. One IN-clause load per batch, apply
         // changes in memory, then flush with SaveChanges. Existing
         // Whitelisted/Override rows are left untouched.
         var offset = 0;
