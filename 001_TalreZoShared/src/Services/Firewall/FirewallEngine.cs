@@ -63,17 +63,20 @@ public sealed class FirewallEngine : IFirewallEngine
         await RunAsync("ipset", new[] { "flush", name }, ct);
         await RunAsync("ipset", new[] { "flush", name + "6" }, ct);
 
+        var blocked4 = new List<string>();
         foreach (var ip in state.BlockedIps)
         {
             if (!InputSanitizer.TryNormalizeIp(ip, out var normalized, out _, out _))
                 continue;
             var set = normalized.Contains(':', StringComparison.Ordinal) ? name + "6" : name;
+            if (set == name)
+                blocked4.Add(normalized);
             await RunAsync("ipset", new[] { "add", set, normalized, "-exist" }, ct);
         }
 
         var mode = ParseMode(_options.Value.Firewall.Mode);
         if (state.ParanoidMode == ParanoidMode.Off && mode == FirewallMode.Integrate)
-            await ApplyIntegrateAsync(name, state.BlockedIps, ct);
+            await ApplyIntegrateAsync(name, blocked4, ct);
         else if (state.ParanoidMode == ParanoidMode.Off && mode == FirewallMode.Sole)
             await ApplySoleAsync(name, ct);
 
@@ -443,7 +446,7 @@ public sealed class FirewallEngine : IFirewallEngine
         }
     }
 
-    private async Task ApplyIntegrateAsync(string ipsetName, IReadOnlyList<string> blockedIps, CancellationToken ct)
+    private async Task ApplyIntegrateAsync(string ipsetName, IReadOnlyList<string> blocked4, CancellationToken ct)
     {
         var backend = await DetectBackendAsync(ct);
         if (backend is "ufw" or "iptables")
@@ -457,10 +460,10 @@ public sealed class FirewallEngine : IFirewallEngine
         }
         else if (backend == "nftables")
         {
-            // nft cannot match an ipset, so the table carries its own copy of the IPv4 blocks; it is
-            // deleted first, so each load replaces the last one instead of adding to it.
-            var v4 = blockedIps.Select(ip => InputSanitizer.TryNormalizeIp(ip, out var n, out _, out _) ? n : "")
-                .Where(n => n.Length > 0 && !n.Contains(':')).Distinct().ToList();
+            // nft cannot match an ipset, so the table carries its own copy of the IPv4 blocks that
+            // went into the ipset; it is deleted first, so each load replaces the last one instead
+            // of adding to it.
+            var v4 = blocked4.Distinct().ToList();
             var rules = "table inet talrezo\ndelete table inet talrezo\n" +
                         "table inet talrezo {\n" +
                         "  set block4 {\n" +
